@@ -1,0 +1,11 @@
+namespace DaltaNia.Services.Core.Transport
+{
+    using Windows.Foundation.Metadata;
+
+    internal enum MTransportType
+    {
+        Normal,
+        Stream,
+        Multipart
+    }
+}

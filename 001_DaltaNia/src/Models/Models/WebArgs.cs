@@ -1,0 +1,9 @@
+namespace DaltaNia.Models
+{
+    public sealed class AdWebArgs
+    {
+        public AdWebArgs()
+        { 
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace DaltaNia.Models
+{
+    [DataContract]
+    sealed class WindowsStoreApp
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System.Runtime.Serialization;
+
+namespace DaltaNia.Models
+{
+    [DataContract]
+    public sealed class AdCloseEventArgs2
+    {
+        public AdCloseEventArgs2()
+        { 
+        
+        }
+    }
+}

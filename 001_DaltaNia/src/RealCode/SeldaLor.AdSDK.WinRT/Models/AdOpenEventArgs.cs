@@ -1,0 +1,10 @@
+namespace DaltaNia.Models
+{
+    public sealed class AdOpenEventArgs2
+    {
+        public AdOpenEventArgs2()
+        { 
+
+        }
+    }
+}

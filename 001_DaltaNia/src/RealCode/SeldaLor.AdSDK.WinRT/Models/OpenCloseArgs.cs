@@ -1,0 +1,10 @@
+namespace DaltaNia.Models
+{
+    public sealed class OpenCloseArgs2
+    {
+        public OpenCloseArgs2()
+        { 
+        
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DaltaNia.Models
+{
+    public sealed class EmbedAdSettingOptions : IAdSettingOptions
+    {
+        public String MediaType { get; set; }
+    }
+}

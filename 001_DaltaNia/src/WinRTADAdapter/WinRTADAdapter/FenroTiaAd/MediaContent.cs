@@ -1,0 +1,10 @@
+using System.Runtime.Serialization;
+
+namespace DaltaNia.Models
+{
+    [DataContract]
+    public sealed class MediaContent
+    {
+    }
+
+}

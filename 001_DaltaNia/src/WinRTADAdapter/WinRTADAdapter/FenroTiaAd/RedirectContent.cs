@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace DaltaNia.Models
+{
+    [DataContract]
+    public sealed class RedirectContent
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DaltaNia.Models
+{
+    public sealed class RewardAdSettingOptions : IAdSettingOptions
+    {
+        public String MediaType { get; set; }
+    }
+}

@@ -1,0 +1,136 @@
+using System;
+using DaltaNia.Models;
+using DaltaNia.Services.Core.Common;
+using DaltaNia.Utilities;
+using DaltaNia.ViewModels;
+using Microsoft.UI.Xaml.Controls;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using System.Threading.Tasks;
+
+namespace DaltaNia.Controls.Advertising
+{
+    internal sealed partial class FeedAdControl
+    {
+        private object _container;
+        private Action _onShowAction;
+
+        public FeedAdViewModel Vm { get; set; }
+
+        public double ContainerWidth { get; set; }
+        public double ContainerHeight { get; set; }
+
+        public async void Show(string adUnitId, TaskCompletionSource<ProcessResult> tcs,
+            IAdSettingOptions options)
+        {
+            if (Vm is null)
+            {
+                return;
+            }
+
+            if (_container is not null)
+            {
+                Vm?.Close();
+                return;
+            }
+
+            if (options is FeedAdSettingOptions adSettingOptions)
+            {
+                _container = adSettingOptions.Container;
+
+                if (adSettingOptions.Container is Panel g)
+                {
+                    ContainerWidth = g.ActualWidth;
+                    ContainerHeight = g.ActualHeight;
+                    g.Children.Clear();
+                    g.Children.Add(this);
+                }
+                else if (adSettingOptions.Container is ContentControl cc)
+                {
+                    ContainerWidth = cc.ActualWidth;
+                    ContainerHeight = cc.ActualHeight;
+                    cc.Content = this;
+                }
+                else if (adSettingOptions.Container is UserControl uc)
+                {
+                    ContainerWidth = uc.ActualWidth;
+                    ContainerHeight = uc.ActualHeight;
+                    uc.Content = this;
+                }
+                else
+                {
+                    _container = null;
+                    return;
+                }
+            }
+            Vm.Init(adUnitId, AdCategory.Feed, tcs, options);
+            _onShowAction?.Invoke();
+            var result = await tcs.Task;
+            if (result.ReturnValue)
+            {
+                Close();
+            }
+        }
+
+        internal void Close()
+        {
+            if (_container is null)
+            {
+                return;
+            }
+
+            if (_container is Panel panel)
+            {
+                panel.Children.Remove(this);
+            }
+            else if (_container is ContentControl contentControl)
+            {
+                contentControl.Content = null;
+            }
+            else if (_container is UserControl userControl)
+            {
+                userControl.Content = null;
+            }
+            _container = null;
+        }
+
+        public void SetOnShowEvent(Action onShow)
+        {
+            _onShowAction = onShow;
+        }
+
+        public void SetOnCloseEvent(Action<AdCloseEventArgs2> onClose)
+        {
+            Vm?.SetOnCloseAction(onClose);
+        }
+        public void SetOnClickEvent(Action<AdClickEventArgs2> onClick)
+        {
+            Vm?.SetOnClickAction(onClick);
+        }
+
+        public void SetOnInAppWebViewHandler(Action<AdWebArgs> inAppWebViewHandler)
+        {
+            Vm?.SetOnInAppWebViewHandler(inAppWebViewHandler);
+        }
+
+        private void OnVideoItemUnloaded(object sender, RoutedEventArgs e)
+        {
+            MediaPlayerElement me = DaltaNia.Utilities.VisualTreeHelper.GetChild<MediaPlayerElement>(sender);
+            if (me is not null)
+            {
+                me.MediaPlayer?.Pause();
+                me.Source = null;
+            }
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs args)
+        {
+            Vm?.OnLoaded();
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs args)
+        {
+            Vm?.OnUnloaded();
+        }
+    }
+}
