@@ -209,7 +209,7 @@ namespace DaltaNia
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<OpenCloseArgs2>>
+                EventRegistrationTokenTable<EventHandler<OpenCloseArgs2>>
                     .GetOrCreateEventRegistrationTokenTable(ref unitySetInputEvent).AddEventHandler(value);
             }
             remove
@@ -230,7 +230,7 @@ namespace DaltaNia
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<int>>
+                EventRegistrationTokenTable<EventHandler<int>>
                     .GetOrCreateEventRegistrationTokenTable(ref navigationCompletedEvent).AddEventHandler(value);
             }
             remove

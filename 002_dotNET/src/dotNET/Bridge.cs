@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace DaltaNia.Bridge
 {
-    internal sealed class MessageExchangeArgs : IAdHostBridgeExchangeArgsClass
+    internal sealed class AdHostBridgeExchangeArgs : IAdHostBridgeExchangeArgsClass
     {
         public string Method { get; set; }
         public string Param { get; set; }
@@ -12,9 +12,9 @@ namespace DaltaNia.Bridge
         public string Result { get; set; }
     }
 
-    internal sealed class AdHostBridgeImpl : IAdHostBridgeClass
+    internal sealed class AdHostBridge : IAdHostBridgeClass
     {
-        public event System.EventHandler<MessageExchangeArgs> MessageExchange;
+        public event System.EventHandler<AdHostBridgeExchangeArgs> MessageExchange;
 
         public string MgExchange(string method, string param)
         {
@@ -37,7 +37,7 @@ namespace DaltaNia.Bridge
 
             using (Deferral deferral = new Deferral(() => tcs.SetResult(string.Empty)))
             {
-                var arguments = new MessageExchangeArgs();
+                var arguments = new AdHostBridgeExchangeArgs();
                 arguments.Method = method;
                 arguments.Param = param;
                 arguments.Deferral = deferral;
@@ -59,5 +59,13 @@ namespace DaltaNia.Bridge
     {
         string MgExchange(string method);
         string MgExchange(string method, string param);
+    }
+
+    internal interface IAdHostBridgeExchangeArgsClass
+    {
+        string Method { get; set; }
+        string Param { get; set; }
+        Deferral Deferral { get; set; }
+        string Result { get; set; }
     }
 }

@@ -12,6 +12,14 @@ namespace DaltaNia.Controls.Advertising
 
         Popup? _popup;
 
+        public PopupWebViewControl()
+        {
+            InitializeComponent();
+            Vm = new ViewModels.PopupWebViewViewModel();
+            Loaded += OnControlLoaded;
+            Unloaded += OnControlUnloaded;
+        }
+
         public void Show(string url)
         {
             if (Vm is null) { return; }
@@ -28,6 +36,15 @@ namespace DaltaNia.Controls.Advertising
             Vm.SetOnCloseAction(this.Close);
 
             Window.Current.SizeChanged += Current_SizeChanged;
+        }
+
+        public void Close()
+        {
+            if (_popup is null) { return; }
+
+            Window.Current.SizeChanged -= Current_SizeChanged;
+            _popup.IsOpen = false;
+            _popup = null;
         }
 
         private void Current_SizeChanged(object sender, WindowSizeChangedEventArgs e)

@@ -22,6 +22,14 @@ internal sealed partial class RewardAdControl
     private Action? _onShowAction;
     public RewardAdViewModel? Vm { get; set; }
 
+    public RewardAdControl()
+    {
+        InitializeComponent();
+        Vm = new RewardAdViewModel();
+        Loaded += RewardAdControl_Loaded;
+        Unloaded += RewardAdControl_Unloaded;
+    }
+
     public async void Show(string adUnitId, TaskCompletionSource<ProcessResult> tcs,
         IAdSettingOptions options)
     {
@@ -48,6 +56,26 @@ internal sealed partial class RewardAdControl
         if (result.ReturnValue)
         {
             Close();
+        }
+    }
+
+    /// <summary>
+    /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+    /// </summary>
+    internal void Close()
+    {
+        if (_popup == null)
+        {
+            return;
+        }
+
+        Window.Current.SizeChanged -= Current_SizeChanged;
+        _popup.IsOpen = false;
+        _popup = null;
+
+        if (Vm?.Tcs?.Task.IsCompleted == false)
+        {
+            Vm.Close();
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using DaltaNia.Models;
 using DaltaNia.Services.Core.Common;
 using Windows.System;
 using Windows.UI.Core;
@@ -44,6 +45,27 @@ namespace DaltaNia.Controls.Cmp
         public string Url { get; set; }
 
         public TaskCompletionSource<ProcessResult> Tcs { get; set; }
+
+        private void SetState()
+        {
+            if (_isOpen)
+            {
+                Popup.IsOpen = true;
+                Frame.Navigate(typeof(CmpPage), new CmpNavigationParam
+                {
+                    Url = Url,
+                    Tcs = Tcs,
+                    CurrentFrame = Frame,
+                    Callback = MessageDisplayed
+                });
+            }
+            else
+            {
+                Popup.IsOpen = false;
+            }
+
+            ApplicationManager2.FireUnitySetInputEvent(_isOpen);
+        }
 
         private void MessageDisplayed()
         {

@@ -8,7 +8,7 @@ using DaltaNia.Services.Apis;
 using DaltaNia.Services.Core.Common;
 using DaltaNia.Utilities;
 using DaltaNia.Utilities.Cache;
-using DaltaNia.Utilities.DeviceInfo;
+using static DaltaNia.Utilities.DeviceInfo;
 using Windows.Media.Core;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
@@ -271,6 +271,16 @@ namespace DaltaNia.ViewModels
                 t.ReportClose();
             }
             Close();
+        }
+
+        public void Close()
+        {
+            Tcs.TrySetResult(new ProcessResult());
+
+            StopTimer();
+            _stopCountDownTimer();
+
+            _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }
 
         public void MediaMute()

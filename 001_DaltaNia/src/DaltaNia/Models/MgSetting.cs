@@ -12,7 +12,35 @@ using Windows.Foundation.Collections;
 namespace DaltaNia.Models
 {
     [DataContract]
-    public sealed class GenericExchangeMessage : ICommandObjectClass { }
+    public sealed class GenericExchangeMessage : ICommandObjectClass
+    {
+        [DataMember(Name = "commandType")]
+        public string CommandType { get; set; }
+
+        /// <summary>
+        /// The command's data: a JSON string.
+        /// </summary>
+        [DataMember(Name = "payload")]
+        public string Payload { get; set; }
+    }
+
+    public interface ICommandObjectClass
+    {
+        string CommandType { get; set; }
+        string Payload { get; set; }
+    }
+
+    public interface IGoogleAdSettingOptions
+    {
+        double Width { get; set; }
+        double Height { get; set; }
+    }
+
+    public interface IGoogleContentAdSettingOptionsClass
+    {
+        double Width { get; set; }
+        double Height { get; set; }
+    }
 
     public sealed class AdSettingOptions : IGoogleAdSettingOptions
     {

@@ -103,7 +103,7 @@ namespace DaltaNia.ViewModels
             {
                 ControlVerticalAlignment = coupletAdSetting.VerticalAlignment;
 
-                switch (coupletAdSetting.CoupletDisplayMode)
+                switch ((CoupletSide)coupletAdSetting.CoupletDisplayMode)
                 {
                     case CoupletSide.LeftOnly:
                         RightEnable = false;

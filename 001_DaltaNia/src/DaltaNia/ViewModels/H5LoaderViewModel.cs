@@ -70,6 +70,22 @@ namespace DaltaNia.ViewModels
             var adapter = new DispatchAdapter();
             webview.CoreWebView2.AddHostObjectToScript("MGADSDK", adapter.WrapObject(_bridge, adapter));
         }
+
+        public void OnWebViewControlUnloaded(object sender, RoutedEventArgs e)
+        {
+            UnregisterAdEvents();
+
+            if (sender is WebView2 webview)
+            {
+                webview.NavigationCompleted -= Webview_NavigationCompleted;
+            }
+
+            if (_bridge != null)
+            {
+                _bridge.MessageExchange -= OnBridgeMessageExchange;
+            }
+        }
+
         private async Task<string> PrepareScriptAsync()
         {
             var uriStr = @"https://ads.adprovider.example/ads/h5adsdk.js";

@@ -5,5 +5,7 @@ namespace DaltaNia.Models
         public AdWebArgs()
         { 
         }
+
+        public string Url { get; set; }
     }
 }

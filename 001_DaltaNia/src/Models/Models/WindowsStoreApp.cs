@@ -3,7 +3,9 @@ using System.Runtime.Serialization;
 namespace DaltaNia.Models
 {
     [DataContract]
-    sealed class WindowsStoreApp
+    public sealed class WindowsStoreApp
     {
+        [DataMember(Name = "productId")]
+        public string ProductId { get; set; }
     }
 }

@@ -53,6 +53,14 @@ namespace DaltaNia.ViewModels
             webView.CoreWebView2.AddHostObjectToScript("MGADSDK", dispatchAdapter.WrapObject(_bridge, dispatchAdapter));
         }
 
+        public void OnWebViewControlUnloaded(object sender, Windows.UI.Xaml.RoutedEventArgs e)
+        {
+            if (_bridge != null)
+            {
+                _bridge.MessageExchange -= OnBridgeMessageExchange;
+            }
+        }
+
         private void OnNewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args)
         {
             args.Handled = true;

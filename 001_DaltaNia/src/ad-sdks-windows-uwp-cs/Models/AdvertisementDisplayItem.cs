@@ -1,5 +1,4 @@
 using DaltaNia.Services.Apis;
-using DaltaNia.Services.Core.IO;
 using System;
 using System.Threading.Tasks;
 using WinRTAdAdapter;
@@ -11,8 +10,6 @@ using Windows.Media.Core;
 using DaltaNia.Models.Core;
 using DaltaNia.Bridge;
 using Windows.Media.Playback;
-using DaltaNia.Services.Core.Logging;
-using DaltaNia.Services.Core.Extensions;
 
 #nullable enable
 #pragma warning disable CC0100 // Convert to Pattern
@@ -268,6 +265,19 @@ namespace DaltaNia.Models
 
                 var coreWebView2Wrapper = new DispatchAdapter();
                 webView.CoreWebView2.AddHostObjectToScript("MGADSDK", coreWebView2Wrapper.WrapObject(_bridge, coreWebView2Wrapper));
+            }
+        }
+
+        internal void OnWebViewControlUnloaded(object sender, RoutedEventArgs e)
+        {
+            if (sender is Microsoft.UI.Xaml.Controls.WebView2 webView && webView.CoreWebView2 != null)
+            {
+                webView.CoreWebView2.NewWindowRequested -= OnNewWindowRequested2;
+            }
+
+            if (_bridge != null)
+            {
+                _bridge.MessageExchange -= OnBridgeMessageExchange;
             }
         }
 

@@ -50,10 +50,10 @@ namespace DaltaNia.Services.LogicService
             if (!string.IsNullOrEmpty(content) &&
                 JsonParseHelper.Deserialize(content, out MResult<List<Advertisement>> result))
             {
-                return ProcessResult.FromMResult(result);
+                return DaltaNia.Services.Core.Common.ProcessResult.FromMResult(result);
             }
 
-            return ProcessResult.DefaultResult;
+            return DaltaNia.Services.Core.Common.ProcessResult.DefaultResult;
         }
 
         public async Task<ProcessResult> ReportEventAsync(AdApi sender, string unitId, AdCategory adType, string eventType,
@@ -134,9 +134,9 @@ namespace DaltaNia.Services.LogicService
             if (!string.IsNullOrEmpty(content) &&
                 JsonParseHelper.Deserialize(content, out MResult<List<PendingInstallApp>> result))
             {
-                return ProcessResult.FromMResult(result);
+                return DaltaNia.Services.Core.Common.ProcessResult.FromMResult(result);
             }
-            return ProcessResult.DefaultResult;
+            return DaltaNia.Services.Core.Common.ProcessResult.DefaultResult;
         }
 
         public async Task<ProcessResult> ReportInstallAsync(AdApi sender, string sessionId,IList<string> installedApps)
@@ -163,10 +163,10 @@ namespace DaltaNia.Services.LogicService
             if (!string.IsNullOrEmpty(content) &&
                 JsonParseHelper.Deserialize(content, out MResultBase result))
             {
-                return ProcessResult.FromMResult(result);
+                return DaltaNia.Services.Core.Common.ProcessResult.FromMResult(result);
             }
 
-            return ProcessResult.DefaultResult;
+            return DaltaNia.Services.Core.Common.ProcessResult.DefaultResult;
         }
     }
 }

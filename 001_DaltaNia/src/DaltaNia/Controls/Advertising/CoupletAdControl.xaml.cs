@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
-using DaltaNia.EventBridge;
 using DaltaNia.ViewModels;
 using Microsoft.UI.Xaml.Controls;
 using Windows.UI.Core;
@@ -11,7 +10,6 @@ using Windows.UI.Xaml;
 using DaltaNia.Models;
 using Microsoft.Web.WebView2.Core;
 using DaltaNia.Services.Core.Common;
-using DaltaNia.Services.WebViewService;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Data;
@@ -29,6 +27,14 @@ namespace DaltaNia.Controls.Advertising
     {
         private Popup _popup;
         private Action _onShowAction;
+
+        public CoupletAdControl()
+        {
+            InitializeComponent();
+            Vm = new CoupletAdViewModel();
+            Loaded += CoupletAdControl_Loaded;
+            Unloaded += CoupletAdControl_Unloaded;
+        }
 
         /// <summary>
         /// 显示
@@ -63,6 +69,26 @@ namespace DaltaNia.Controls.Advertising
             if (r.ReturnValue)
             {
                 Close();
+            }
+        }
+
+        /// <summary>
+        /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+        /// </summary>
+        internal void Close()
+        {
+            if (_popup == null)
+            {
+                return;
+            }
+
+            Windows.UI.Xaml.Window.Current.SizeChanged -= Current_SizeChanged;
+            _popup.IsOpen = false;
+            _popup = null;
+
+            if (Vm?.Tcs?.Task.IsCompleted == false)
+            {
+                Vm.Close();
             }
         }
 

@@ -20,6 +20,14 @@ namespace DaltaNia.Controls.Advertising
         private Action _onShowAction;
         public FullScreenAdViewModel Vm { get; set; }
 
+        public FullScreenAdControl()
+        {
+            InitializeComponent();
+            Vm = new FullScreenAdViewModel();
+            Loaded += OnControlLoaded;
+            Unloaded += OnControlUnloaded;
+        }
+
         public void Show(string adUnitId, TaskCompletionSource<ProcessResult> tcs, IAdSettingOptions options)
         {
             if(Vm == null) return;
@@ -44,6 +52,26 @@ namespace DaltaNia.Controls.Advertising
                     Close();
                 }
             };
+        }
+
+        /// <summary>
+        /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+        /// </summary>
+        internal void Close()
+        {
+            if (_popup == null)
+            {
+                return;
+            }
+
+            Window.Current.SizeChanged -= Current_SizeChanged;
+            _popup.IsOpen = false;
+            _popup = null;
+
+            if (Vm?.Tcs?.Task.IsCompleted == false)
+            {
+                Vm.Close();
+            }
         }
 
         public void SetOnShowEvent(Action onShow) => _onShowAction = onShow;

@@ -13,7 +13,6 @@ using DaltaNia.Services.Apis;
 using DaltaNia.Services.Core.Common;
 using DaltaNia.Utilities;
 using DaltaNia.Utilities.Cache;
-using DaltaNia.ViewModels.Base;
 
 namespace DaltaNia.ViewModels
 {
@@ -607,6 +606,16 @@ namespace DaltaNia.ViewModels
                 CurrentAdvertisement.ReportClose();
             }
             Close();
+        }
+
+        public void Close()
+        {
+            Tcs.TrySetResult(new ProcessResult());
+
+            StopTimer();
+            _stopCountDownTimer();
+
+            _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }
 
         public bool IsTipsVisible

@@ -218,6 +218,16 @@ namespace DaltaNia.ViewModels
             Close();
         }
 
+        public void Close()
+        {
+            Tcs.TrySetResult(new ProcessResult());
+
+            StopTimer();
+            _stopCountDownTimer();
+
+            _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
+        }
+
         public async void ShowProvider()
         {
             await Launcher.LaunchUriAsync(new Uri("https://www.adprovider.example/en/adcenter/principal.html"));

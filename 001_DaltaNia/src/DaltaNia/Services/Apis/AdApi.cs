@@ -15,7 +15,7 @@ namespace DaltaNia.Services.Apis
         public async Task<ProcessResult> GetAdAsync(
             string unitId,
             string media,
-            int count)
+            int count = 1)
         {
             return await MServiceManager.GetService<AdService>().GetAdAsync(this, unitId, media, count);
         }

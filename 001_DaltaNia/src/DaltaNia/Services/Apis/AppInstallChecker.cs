@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DaltaNia.Utilities.DeviceInfo;
+using static DaltaNia.Utilities.DeviceInfo;
 
 namespace DaltaNia.Services.Apis
 {

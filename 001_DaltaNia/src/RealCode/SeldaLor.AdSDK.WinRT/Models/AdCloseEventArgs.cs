@@ -9,5 +9,8 @@ namespace DaltaNia.Models
         { 
         
         }
+
+        [DataMember(Name = "unitId")]
+        public string UnitId { get; set; }
     }
 }

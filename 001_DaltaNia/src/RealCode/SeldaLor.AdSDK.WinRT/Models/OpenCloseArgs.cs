@@ -6,5 +6,7 @@ namespace DaltaNia.Models
         { 
         
         }
+
+        public bool IsOpen { get; set; }
     }
 }

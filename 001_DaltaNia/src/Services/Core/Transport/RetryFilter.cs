@@ -1,9 +1,9 @@
 using System;
+using Windows.Web.Http.Filters;
+using Windows.Web.Http;
 
 namespace DaltaNia.Services.Core.Transport
 {
-    using Windows.Web.Http.Filters;
-    using Windows.Web.Http;
     using IFilter = IHttpFilter;
     using TRequest = HttpRequestMessage;
     using TResult = HttpResponseMessage;

@@ -5,5 +5,6 @@ namespace DaltaNia.Models
     public sealed class FeedAdSettingOptions : IAdSettingOptions
     {
         public String MediaType { get; set; }
+        public Object Container { get; set; }
     }
 }

@@ -5,5 +5,10 @@ namespace DaltaNia.Models
     [DataContract]
     public sealed class ImageMedia
     {
+        [DataMember(Name = "url")]
+        public string Url { get; set; }
+
+        [DataMember(Name = "size")]
+        public MediaSize Size { get; set; }
     }
 }

@@ -1,4 +1,3 @@
-using DaltaNia.Controls.Core;
 using DaltaNia.Models.Core;
 using System;
 using System.Runtime.CompilerServices;

@@ -18,7 +18,7 @@ using DaltaNia.Models;
 using DaltaNia.Services.Apis;
 using DaltaNia.Services.Core.Common;
 using DaltaNia.Utilities;
-using DaltaNia.Utilities.DeviceInfo;
+using static DaltaNia.Utilities.DeviceInfo;
 using DaltaNia.Utilities.Cache;
 
 namespace DaltaNia.ViewModels
@@ -209,6 +209,15 @@ namespace DaltaNia.ViewModels
             {
                 _showWarningDialog();
             }
+        }
+
+        public void Close()
+        {
+            Tcs.TrySetResult(new ProcessResult());
+
+            _stopCountDownTimer();
+
+            _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }
 
         private async void _showWarningDialog()

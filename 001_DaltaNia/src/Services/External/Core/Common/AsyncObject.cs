@@ -12,7 +12,7 @@ namespace DaltaNia.Services.Core.Common
 
         internal void OnProcessCompleted(AsyncEventArgs args)
         {
-            ProcessState = args.Result.ReturnValue ? AsyncProcessState.Success : AsyncProcessState.Failure;
+            ProcessState = args.Result.ReturnValue ? AsyncProcessState.Success : AsyncProcessState.Failed;
         }
     }
 }

@@ -1,3 +1,4 @@
+using DaltaNia.Services.Core.Transport;
 using Windows.Foundation.Metadata;
 
 namespace DaltaNia.Services.Core.Common
@@ -8,7 +9,7 @@ namespace DaltaNia.Services.Core.Common
     [ActivatableAttribute(16777216u)]
     [StaticAttribute(typeof(IAsyncProcessResultStatic), 16777216u)]
 
-    internal sealed partial class ProcessResult : IAsyncProcessResultClass
+    public sealed partial class ProcessResult : IAsyncProcessResultClass
     {
         private static ProcessResult _defaultResult;
 

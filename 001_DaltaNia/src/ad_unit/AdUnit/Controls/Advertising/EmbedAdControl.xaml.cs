@@ -13,6 +13,14 @@ namespace DaltaNia.Controls.Advertising
     {
         public EmbedAdViewModel Vm { get; set; }
 
+        public EmbedAdControl()
+        {
+            InitializeComponent();
+            Vm = new EmbedAdViewModel();
+            Loaded += EmbedAdControl_Loaded;
+            Unloaded += EmbedAdControl_Unloaded;
+        }
+
         public double ContainerWidth { get; set; }
 
         public double ContainerHeight { get; set; }

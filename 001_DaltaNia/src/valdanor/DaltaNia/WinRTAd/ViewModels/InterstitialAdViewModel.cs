@@ -137,6 +137,16 @@ namespace DaltaNia.ViewModels
             Close();
         }
 
+        public void Close()
+        {
+            Tcs.TrySetResult(new ProcessResult());
+
+            StopTimer();
+            _stopCountDownTimer();
+
+            _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
+        }
+
         async public void ShowProvider()
         {
             await Windows.System.Launcher.LaunchUriAsync(new Uri("https://www.adprovider.example/en/adcenter/principal.html"));

@@ -1,5 +1,4 @@
 using DaltaNia.Bridge;
-using DaltaNia.Log;
 using DaltaNia.Models;
 using DaltaNia.Services.Apis;
 using DaltaNia.Services.Core.Common;
@@ -155,6 +154,16 @@ namespace DaltaNia.ViewModels
 				webview.CoreWebView2.AddHostObjectToScript("MGADSDK", adapter.WrapObject(_bridge, adapter));
 				updateContainerSize();
 				Window.Current.SizeChanged += Current_SizeChanged;
+			}
+		}
+
+		internal void OnWebViewControlUnloaded(object sender, RoutedEventArgs e)
+		{
+			Window.Current.SizeChanged -= Current_SizeChanged;
+
+			if (_bridge != null)
+			{
+				_bridge.MessageExchange -= OnBridgeMessageExchange;
 			}
 		}
 

@@ -31,6 +31,14 @@ internal sealed partial class InterstitialAdControl : UserControl
     /// </summary>
     public InterstitialAdViewModel Vm { get; set; }
 
+    public InterstitialAdControl()
+    {
+        InitializeComponent();
+        Vm = new InterstitialAdViewModel();
+        Loaded += OnControlLoaded;
+        Unloaded += OnControlUnloaded;
+    }
+
     /// <summary>
     /// 展示广告
     /// </summary>
@@ -56,6 +64,26 @@ internal sealed partial class InterstitialAdControl : UserControl
         if ((await tcs.Task).ReturnValue)
         {
             Close();
+        }
+    }
+
+    /// <summary>
+    /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+    /// </summary>
+    internal void Close()
+    {
+        if (_popup == null)
+        {
+            return;
+        }
+
+        Window.Current.SizeChanged -= Current_SizeChanged;
+        _popup.IsOpen = false;
+        _popup = null;
+
+        if (Vm?.Tcs?.Task.IsCompleted == false)
+        {
+            Vm.Close();
         }
     }
 

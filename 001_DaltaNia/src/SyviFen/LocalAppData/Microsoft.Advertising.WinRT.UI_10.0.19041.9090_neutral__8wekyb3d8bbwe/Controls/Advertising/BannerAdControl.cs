@@ -22,6 +22,7 @@ namespace DaltaNia.Controls.Advertising
         public BannerAdControl()
         {
             InitializeComponent();
+            Vm = new BannerAdViewModel();
             Loaded += BannerAdControl_Loaded;
             Unloaded += BannerAdControl_Unloaded;
         }
@@ -49,6 +50,26 @@ namespace DaltaNia.Controls.Advertising
                 if(!close.ReturnValue) return;
                 Close();
 
+            }
+        }
+
+        /// <summary>
+        /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+        /// </summary>
+        internal void Close()
+        {
+            if (_popup == null)
+            {
+                return;
+            }
+
+            Window.Current.SizeChanged -= Current_SizeChanged;
+            _popup.IsOpen = false;
+            _popup = null;
+
+            if (Vm?.Tcs?.Task.IsCompleted == false)
+            {
+                Vm.Close();
             }
         }
 

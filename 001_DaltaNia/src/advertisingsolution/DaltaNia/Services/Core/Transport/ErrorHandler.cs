@@ -6,6 +6,12 @@ namespace DaltaNia.Services.Core.Transport
 {
     internal static class ErrorHandler
     {
+        public enum ErrorCode
+        {
+            Unknown = 0x00ffffff,
+            TransportError = 0x0000100a,
+        }
+
         public static readonly Dictionary<int, string> ErrorList = new Dictionary<int, string>()
         {
             { 0, "" },
@@ -97,5 +103,20 @@ namespace DaltaNia.Services.Core.Transport
 
             return result;
         }
+
+        public static ProcessResult MakeErrorResult(ErrorCode errorCode)
+        {
+            return MakeErrorResult((int)errorCode);
+        }
+
+        public static ProcessResult MakeErrorResult(ErrorType errorType)
+        {
+            return MakeErrorResult((int)errorType);
+        }
+    }
+
+    internal enum ErrorType
+    {
+        NoInit = 0x00000064,
     }
 }

@@ -17,6 +17,14 @@ namespace DaltaNia.Controls.Advertising
 
         public FeedAdViewModel Vm { get; set; }
 
+        public FeedAdControl()
+        {
+            InitializeComponent();
+            Vm = new FeedAdViewModel();
+            Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
+        }
+
         public double ContainerWidth { get; set; }
         public double ContainerHeight { get; set; }
 

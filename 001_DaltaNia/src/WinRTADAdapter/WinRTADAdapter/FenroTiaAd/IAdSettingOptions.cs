@@ -1,0 +1,9 @@
+using System;
+
+namespace DaltaNia.Models
+{
+    public interface IAdSettingOptions
+    {
+        String MediaType { get; set; }
+    }
+}
