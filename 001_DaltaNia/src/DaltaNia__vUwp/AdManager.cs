@@ -24,28 +24,12 @@ namespace DaltaNia
         {
             var tcs = new TaskCompletionSource<ProcessResult>();
             var category = (AdCategory)adType;
-            // 弹出式广告遮挡游戏: 打开和关闭时通知游戏
-            var isPopup = category != AdCategory.Feed && category != AdCategory.Embeded;
 
             DispatcherHelper.SafeInvoke(() =>
             {
                 var control = AdControlFactory.CreateAdControl(unitId, category,
-                    () =>
-                    {
-                        OpenAdEvent?.Invoke(null, new AdOpenEventArgs2());
-                        if (isPopup)
-                        {
-                            ApplicationManager2.FireUnitySetInputEvent(true);
-                        }
-                    },
-                    e =>
-                    {
-                        CloseAdEvent?.Invoke(null, e);
-                        if (isPopup)
-                        {
-                            ApplicationManager2.FireUnitySetInputEvent(false);
-                        }
-                    },
+                    () => OpenAdEvent?.Invoke(null, new AdOpenEventArgs2()),
+                    e => CloseAdEvent?.Invoke(null, e),
                     e => ClickAdEvent?.Invoke(null, e),
                     e => ShowPopupWebView(e.Url));
 

@@ -49,6 +49,7 @@ internal sealed partial class RewardAdControl
             Height = LayoutRoot.Height = Window.Current.Bounds.Height,
             IsOpen = true,
         };
+        ApplicationManager2.FireUnitySetInputEvent(true);
         Vm.Init(adUnitId, AdCategory.Reward, tcs, options);
         Window.Current.SizeChanged += Current_SizeChanged;
         _onShowAction?.Invoke();
@@ -60,7 +61,7 @@ internal sealed partial class RewardAdControl
     }
 
     /// <summary>
-    /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+    /// 关闭: 撤销 Show 所做的 (弹框, 通知游戏), 视图模型尚未关闭时关闭它
     /// </summary>
     internal void Close()
     {
@@ -72,6 +73,7 @@ internal sealed partial class RewardAdControl
         Window.Current.SizeChanged -= Current_SizeChanged;
         _popup.IsOpen = false;
         _popup = null;
+        ApplicationManager2.FireUnitySetInputEvent(false);
 
         if (Vm?.Tcs?.Task.IsCompleted == false)
         {

@@ -59,6 +59,7 @@ namespace DaltaNia.Controls.Advertising
                 Height = LayoutRoot.Height = Windows.UI.Xaml.Window.Current.Bounds.Height,
                 IsOpen = true
             };
+            ApplicationManager2.FireUnitySetInputEvent(true);
 
             Vm.Init(adUnitId, Models.AdCategory.Couplet, tcs, options);
 
@@ -73,7 +74,7 @@ namespace DaltaNia.Controls.Advertising
         }
 
         /// <summary>
-        /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+        /// 关闭: 撤销 Show 所做的 (弹框, 通知游戏), 视图模型尚未关闭时关闭它
         /// </summary>
         internal void Close()
         {
@@ -85,6 +86,7 @@ namespace DaltaNia.Controls.Advertising
             Windows.UI.Xaml.Window.Current.SizeChanged -= Current_SizeChanged;
             _popup.IsOpen = false;
             _popup = null;
+            ApplicationManager2.FireUnitySetInputEvent(false);
 
             if (Vm?.Tcs?.Task.IsCompleted == false)
             {

@@ -38,6 +38,7 @@ namespace DaltaNia.Controls.Advertising
             }
 
             _popup = new Popup { Child = this, Width = LayoutRoot.Width = Window.Current.Bounds.Width, Height = LayoutRoot.Height = Window.Current.Bounds.Height, IsOpen = true };
+            ApplicationManager2.FireUnitySetInputEvent(true);
             Window.Current.SizeChanged += Current_SizeChanged;
             void FadeInHandler() => DispatcherHelper.SafeInvoke(() => FadeInBehavior.Begin());
 
@@ -55,7 +56,7 @@ namespace DaltaNia.Controls.Advertising
         }
 
         /// <summary>
-        /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+        /// 关闭: 撤销 Show 所做的 (弹框, 通知游戏), 视图模型尚未关闭时关闭它
         /// </summary>
         internal void Close()
         {
@@ -67,6 +68,7 @@ namespace DaltaNia.Controls.Advertising
             Window.Current.SizeChanged -= Current_SizeChanged;
             _popup.IsOpen = false;
             _popup = null;
+            ApplicationManager2.FireUnitySetInputEvent(false);
 
             if (Vm?.Tcs?.Task.IsCompleted == false)
             {

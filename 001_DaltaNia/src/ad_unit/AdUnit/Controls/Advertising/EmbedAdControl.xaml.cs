@@ -100,6 +100,11 @@ namespace DaltaNia.Controls.Advertising
                 embededUserControl.Content = null;
             }
             _container = null;
+
+            if (Vm?.Tcs?.Task.IsCompleted == false)
+            {
+                Vm.Close();
+            }
         }
 
         /// <summary>

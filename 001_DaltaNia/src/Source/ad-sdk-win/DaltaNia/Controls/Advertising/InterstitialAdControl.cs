@@ -58,6 +58,7 @@ internal sealed partial class InterstitialAdControl : UserControl
         LayoutRoot.Width = _popup.Width = Window.Current.Bounds.Width;
         LayoutRoot.Height = _popup.Height = Window.Current.Bounds.Height;
         _popup.IsOpen = true;
+        ApplicationManager2.FireUnitySetInputEvent(true);
         Vm.Init(adUnitId, Models.AdCategory.Interstitial, tcs, options);
         Window.Current.SizeChanged += Current_SizeChanged;
         _onShowAction?.Invoke();
@@ -68,7 +69,7 @@ internal sealed partial class InterstitialAdControl : UserControl
     }
 
     /// <summary>
-    /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+    /// 关闭: 撤销 Show 所做的 (弹框, 通知游戏), 视图模型尚未关闭时关闭它
     /// </summary>
     internal void Close()
     {
@@ -80,6 +81,7 @@ internal sealed partial class InterstitialAdControl : UserControl
         Window.Current.SizeChanged -= Current_SizeChanged;
         _popup.IsOpen = false;
         _popup = null;
+        ApplicationManager2.FireUnitySetInputEvent(false);
 
         if (Vm?.Tcs?.Task.IsCompleted == false)
         {

@@ -43,6 +43,7 @@ namespace DaltaNia.Controls.Advertising
                     Height = LayoutRoot.Height = Window.Current.Bounds.Height,
                     IsOpen = true,
                 };
+                ApplicationManager2.FireUnitySetInputEvent(true);
                 Vm.Init(adUnitId, AdCategory.Banner, tcs, options);
                 Window.Current.SizeChanged += Current_SizeChanged;
                 _onShowAction?.Invoke();
@@ -54,7 +55,7 @@ namespace DaltaNia.Controls.Advertising
         }
 
         /// <summary>
-        /// 关闭: 撤销 Show 所做的, 视图模型尚未关闭时关闭它
+        /// 关闭: 撤销 Show 所做的 (弹框, 通知游戏), 视图模型尚未关闭时关闭它
         /// </summary>
         internal void Close()
         {
@@ -66,6 +67,7 @@ namespace DaltaNia.Controls.Advertising
             Window.Current.SizeChanged -= Current_SizeChanged;
             _popup.IsOpen = false;
             _popup = null;
+            ApplicationManager2.FireUnitySetInputEvent(false);
 
             if (Vm?.Tcs?.Task.IsCompleted == false)
             {
