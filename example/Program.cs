@@ -7,6 +7,7 @@
 //   h5 URL                      H5GameManager2.Start
 //   feedback URL                AdManager.ShowPopupWebView
 //   page METHOD JSON            plays the page's side: MGADSDK.MgExchange(METHOD, JSON) on the newest web view
+//   scripts                     the scripts the SDK ran on that web view (the SDK calling the page)
 //   wait SECONDS
 using DaltaNia;
 using DaltaNia.Models;
@@ -35,6 +36,9 @@ async void PrintWhenDone(string what, Windows.Foundation.IAsyncOperation<Process
 
 IEnumerable<DependencyObject> Tree(DependencyObject element) =>
     new[] { element }.Concat(Enumerable.Range(0, XamlTree.GetChildrenCount(element)).SelectMany(i => Tree(XamlTree.GetChild(element, i))));
+
+WebView2 PageView() => XamlTree.GetOpenPopups(Window.Current).Select(p => (DependencyObject)p.Child).Prepend(root)
+    .SelectMany(Tree).OfType<WebView2>().LastOrDefault(w => w.CoreWebView2?.HostObjects.ContainsKey("MGADSDK") == true);
 
 for (var i = 0; i < args.Length; i++)
 {
@@ -71,19 +75,17 @@ for (var i = 0; i < args.Length; i++)
             break;
         case "page":
         {
-            var views = XamlTree.GetOpenPopups(Window.Current).Select(p => (DependencyObject)p.Child).Append(root)
-                .SelectMany(Tree).OfType<WebView2>().Where(w => w.CoreWebView2?.HostObjects.ContainsKey("MGADSDK") == true).ToList();
             var method = args[++i];
             var param = args[++i];
-            if (views.Count == 0)
-            {
-                Console.WriteLine("page: no web view holds MGADSDK");
-                break;
-            }
-            var host = (DispatchObject)views.Last().CoreWebView2.HostObjects["MGADSDK"];
-            Console.WriteLine($"page: MGADSDK.MgExchange({method}) -> \"{host.Invoke("MgExchange", method, param)}\"");
+            var host = (DispatchObject)PageView()?.CoreWebView2.HostObjects["MGADSDK"];
+            Console.WriteLine(host == null ? "page: no web view holds MGADSDK"
+                : $"page: MGADSDK.MgExchange({method}) -> \"{host.Invoke("MgExchange", method, param)}\"");
             break;
         }
+        case "scripts":
+            foreach (var script in PageView()?.ExecutedScripts ?? [])
+                Console.WriteLine("script: " + (script.Length > 100 ? script[..100] + "..." : script));
+            break;
         case "wait":
             await Task.Delay(TimeSpan.FromSeconds(double.Parse(args[++i])));
             break;
