@@ -44,6 +44,7 @@ namespace DaltaNia.Controls.Advertising
 
             Window.Current.SizeChanged -= Current_SizeChanged;
             _popup.IsOpen = false;
+            _popup.Child = null;
             _popup = null;
         }
 

@@ -72,6 +72,7 @@ internal sealed partial class RewardAdControl
 
         Window.Current.SizeChanged -= Current_SizeChanged;
         _popup.IsOpen = false;
+        _popup.Child = null;
         _popup = null;
         ApplicationManager2.FireUnitySetInputEvent(false);
 

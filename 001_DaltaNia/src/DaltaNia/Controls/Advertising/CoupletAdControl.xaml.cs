@@ -85,6 +85,7 @@ namespace DaltaNia.Controls.Advertising
 
             Windows.UI.Xaml.Window.Current.SizeChanged -= Current_SizeChanged;
             _popup.IsOpen = false;
+            _popup.Child = null;
             _popup = null;
             ApplicationManager2.FireUnitySetInputEvent(false);
 

@@ -81,7 +81,7 @@ namespace DaltaNia.ViewModels
                         // 读取网页
                         if (!await TryGetCacheWebAd())
                         {
-                            Tcs.TrySetResult(new ProcessResult());
+                            Close();
                         }
                     }
                 }
@@ -96,7 +96,7 @@ namespace DaltaNia.ViewModels
                         // 读取网页
                         if (!await TryGetCacheWebAd())
                         {
-                            Tcs.TrySetResult(new ProcessResult());
+                            Close();
                         }
                     }
                 }
@@ -111,7 +111,7 @@ namespace DaltaNia.ViewModels
                         // 读取视频
                         if (!await TryGetCacheVideoAd())
                         {
-                            Tcs.TrySetResult(new ProcessResult());
+                            Close();
                         }
                     }
                 }

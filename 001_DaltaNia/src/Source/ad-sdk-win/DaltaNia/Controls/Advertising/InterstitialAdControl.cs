@@ -80,6 +80,7 @@ internal sealed partial class InterstitialAdControl : UserControl
 
         Window.Current.SizeChanged -= Current_SizeChanged;
         _popup.IsOpen = false;
+        _popup.Child = null;
         _popup = null;
         ApplicationManager2.FireUnitySetInputEvent(false);
 

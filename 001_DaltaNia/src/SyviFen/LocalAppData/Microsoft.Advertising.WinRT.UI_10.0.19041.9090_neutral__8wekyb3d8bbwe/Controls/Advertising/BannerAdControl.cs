@@ -66,6 +66,7 @@ namespace DaltaNia.Controls.Advertising
 
             Window.Current.SizeChanged -= Current_SizeChanged;
             _popup.IsOpen = false;
+            _popup.Child = null;
             _popup = null;
             ApplicationManager2.FireUnitySetInputEvent(false);
 
