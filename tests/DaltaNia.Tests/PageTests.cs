@@ -147,16 +147,14 @@ namespace DaltaNia.Tests
             var exchange = new TaskCompletionSource<AdHostBridgeExchangeArgs>();
             bridge.MessageExchange += (s, e) => exchange.TrySetResult(e);
             var call = Task.Run(() => bridge.MgExchange("CMP", "{\"a\":1}"));
-            await StandIn.WaitUntil(() => exchange.Task.IsCompleted);
-            var args = exchange.Task.Result;
+            var args = await exchange.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(("CMP", "{\"a\":1}"), (args.Method, args.Param));
 
             await Task.Delay(200);
             Assert.False(call.IsCompleted);
             args.Result = "answer";
             await Task.Run(() => args.Deferral.Complete());
-            await StandIn.WaitUntil(() => call.IsCompleted);
-            Assert.Equal("answer", call.Result);
+            Assert.Equal("answer", await call.WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
