@@ -95,5 +95,5 @@ for (var i = 0; i < args.Length; i++)
     }
 }
 
-Console.WriteLine($"open popups: {XamlTree.GetOpenPopups(Window.Current).Count}");
+Console.WriteLine($"Token={ApplicationManager2.AccessToken?.Token} open popups: {XamlTree.GetOpenPopups(Window.Current).Count}");
 return 0;
