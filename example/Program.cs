@@ -8,13 +8,17 @@
 //   feedback URL                AdManager.ShowPopupWebView
 //   page METHOD JSON            plays the page's side: MGADSDK.MgExchange(METHOD, JSON) on the newest web view
 //   scripts                     the scripts the SDK ran on that web view (the SDK calling the page)
+//   tap                         taps the ad shown in the newest ad view (the last open popup's child, else the panel's)
+//   press N                     presses the newest ad view's N-th button (buttons and toggle buttons from 0, in the XAML's order)
 //   wait SECONDS
 using DaltaNia;
 using DaltaNia.Models;
 using DaltaNia.Services.Core.Common;
 using Microsoft.UI.Xaml.Controls;
 using Windows.UI.Xaml;
+using Windows.UI.Xaml.Automation.Peers;
 using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Controls.Primitives;
 using WinRTAdAdapter;
 using XamlTree = Windows.UI.Xaml.Media.VisualTreeHelper;
 
@@ -39,6 +43,8 @@ IEnumerable<DependencyObject> Tree(DependencyObject element) =>
 
 WebView2 PageView() => XamlTree.GetOpenPopups(Window.Current).Select(p => (DependencyObject)p.Child).Prepend(root)
     .SelectMany(Tree).OfType<WebView2>().LastOrDefault(w => w.CoreWebView2?.HostObjects.ContainsKey("MGADSDK") == true);
+
+DependencyObject AdView() => XamlTree.GetOpenPopups(Window.Current).LastOrDefault()?.Child ?? adPanel.Children.LastOrDefault();
 
 for (var i = 0; i < args.Length; i++)
 {
@@ -86,6 +92,24 @@ for (var i = 0; i < args.Length; i++)
             foreach (var script in PageView()?.ExecutedScripts ?? [])
                 Console.WriteLine("script: " + (script.Length > 100 ? script[..100] + "..." : script));
             break;
+        case "tap":
+        {
+            var shown = AdView() is { } view ? Tree(view).OfType<UIElement>().FirstOrDefault(e => e is Image or MediaPlayerElement) : null;
+            Console.WriteLine(shown == null ? "tap: no ad shown" : $"tap: {shown.GetType().Name}");
+            shown?.Tap();
+            break;
+        }
+        case "press":
+        {
+            var n = int.Parse(args[++i]);
+            var button = AdView() is { } view ? Tree(view).OfType<ButtonBase>().ElementAtOrDefault(n) : null;
+            Console.WriteLine($"press {n}: " + (button == null ? "no such button" : button.Visibility == Visibility.Collapsed ? "the button is hidden" : button.GetType().Name));
+            if (button is ToggleButton { Visibility: Visibility.Visible } toggle)
+                new ToggleButtonAutomationPeer(toggle).Toggle();
+            else if (button is Button { Visibility: Visibility.Visible } pressed)
+                new ButtonAutomationPeer(pressed).Invoke();
+            break;
+        }
         case "wait":
             await Task.Delay(TimeSpan.FromSeconds(double.Parse(args[++i])));
             break;
@@ -95,5 +119,6 @@ for (var i = 0; i < args.Length; i++)
     }
 }
 
+await Task.Delay(500); // lets the reports that the last command started reach the service
 Console.WriteLine($"Token={ApplicationManager2.AccessToken?.Token} open popups: {XamlTree.GetOpenPopups(Window.Current).Count}");
 return 0;

@@ -1,11 +1,14 @@
 // Stand-in for the Windows Runtime XAML framework (Windows.UI.Xaml and its Controls, Primitives,
-// Media, Imaging, Animation, Navigation, Data, Input, Documents and Markup namespaces), and for
-// the one type used from Windows.UI. Nothing is drawn: the window is a plain 1280x720 rectangle,
-// elements keep their parent and children, and Loaded/Unloaded are raised as elements join and
-// leave the window's tree or an open popup's tree.
+// Media, Imaging, Animation, Navigation, Data, Input, Automation.Peers, Documents and Markup
+// namespaces), and for the one type used from Windows.UI. Nothing is drawn: the window is a plain
+// 1280x720 rectangle, elements keep their parent and children, and Loading/Loaded/Unloaded are
+// raised as elements join and leave the window's tree or an open popup's tree. A person's input is
+// played through automation peers (buttons) and the Tap() extra (taps).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,6 +16,8 @@ using Windows.Foundation;
 using Windows.Media.Playback;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
+using Windows.UI.Xaml.Input;
+using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Animation;
 using Windows.UI.Xaml.Navigation;
 
@@ -66,12 +71,25 @@ namespace Windows.UI.Xaml
 
     public class DataTemplate : DependencyObject
     {
+        private readonly Func<object, UIElement> _loadContent;
+
+        /// <summary>Stand-in extra: the template as the XAML compiler's code builds it, its content bound to an item.</summary>
+        public DataTemplate(Func<object, UIElement> loadContent) => _loadContent = loadContent;
+
+        internal UIElement LoadContent(object item) => _loadContent(item);
     }
 
     public class UIElement : DependencyObject
     {
         internal UIElement TreeParent;
         internal bool InLiveTree;
+
+        public Visibility Visibility { get; set; }
+
+        public event TappedEventHandler Tapped;
+
+        /// <summary>Stand-in extra: a person's tap on this element.</summary>
+        public void Tap() => Tapped?.Invoke(this, new TappedRoutedEventArgs());
 
         /// <summary>The elements directly below this one.</summary>
         internal virtual IEnumerable<UIElement> TreeChildren => Enumerable.Empty<UIElement>();
@@ -93,13 +111,17 @@ namespace Windows.UI.Xaml
 
         public bool IsLoaded => InLiveTree;
 
+        public event TypedEventHandler<FrameworkElement, object> Loading;
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
 
         internal override void OnLiveTreeChanged()
         {
             if (InLiveTree)
+            {
+                Loading?.Invoke(this, null);
                 Loaded?.Invoke(this, new RoutedEventArgs());
+            }
             else
                 Unloaded?.Invoke(this, new RoutedEventArgs());
         }
@@ -384,6 +406,97 @@ namespace Windows.UI.Xaml.Controls
     {
     }
 
+    public class StackPanel : Panel
+    {
+    }
+
+    public class Button : ButtonBase
+    {
+    }
+
+    public sealed class Image : FrameworkElement
+    {
+        public ImageSource Source { get; set; }
+    }
+
+    /// <summary>
+    /// Shows its selected item through ItemTemplateSelector or ItemTemplate: the element built for it is its child,
+    /// built again when another item comes to be selected. When its items change, the selection follows the item
+    /// shown while that item is still there, else it moves to the nearest index, as a Selector's does.
+    /// </summary>
+    public class FlipView : Control
+    {
+        private readonly object _gate = new object();
+        private object _itemsSource;
+        private int _selectedIndex = -1;
+        private object _shownItem;
+        private UIElement _shown;
+
+        public object ItemsSource
+        {
+            get => _itemsSource;
+            set
+            {
+                if (_itemsSource is INotifyCollectionChanged old)
+                    old.CollectionChanged -= OnItemsChanged;
+                _itemsSource = value;
+                if (value is INotifyCollectionChanged items)
+                    items.CollectionChanged += OnItemsChanged;
+                Refresh(itemsChanged: true);
+            }
+        }
+
+        public int SelectedIndex
+        {
+            get => _selectedIndex;
+            set
+            {
+                lock (_gate)
+                    _selectedIndex = value;
+                Refresh(itemsChanged: false);
+            }
+        }
+
+        public DataTemplate ItemTemplate { get; set; }
+
+        public DataTemplateSelector ItemTemplateSelector { get; set; }
+
+        internal override IEnumerable<UIElement> TreeChildren
+        {
+            get
+            {
+                var shown = _shown;
+                if (shown != null)
+                    yield return shown;
+            }
+        }
+
+        private void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e) => Refresh(itemsChanged: true);
+
+        private void Refresh(bool itemsChanged)
+        {
+            lock (_gate)
+            {
+                var items = (_itemsSource as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
+                if (itemsChanged)
+                    _selectedIndex = items.IndexOf(_shownItem) is var at && at >= 0 ? at : Math.Min(Math.Max(_selectedIndex, 0), items.Count - 1);
+                var item = _selectedIndex >= 0 && _selectedIndex < items.Count ? items[_selectedIndex] : null;
+                if (item == _shownItem)
+                    return;
+
+                var old = _shown;
+                _shownItem = item;
+                _shown = null;
+                ElementTree.Detach(this, old);
+                if (item == null)
+                    return;
+                var template = ItemTemplateSelector?.SelectTemplate(item, this) ?? ItemTemplate;
+                _shown = template?.LoadContent(item);
+                ElementTree.Attach(this, _shown);
+            }
+        }
+    }
+
     public class Page : UserControl
     {
         protected internal virtual void OnNavigatedTo(NavigationEventArgs e)
@@ -441,7 +554,7 @@ namespace Windows.UI.Xaml.Controls
         }
     }
 
-    /// <summary>Shows a media player; there is no decoder, so nothing plays.</summary>
+    /// <summary>Shows a media player: its source is handed to its MediaPlayer, which opens it; there is no decoder, so nothing plays.</summary>
     public class MediaPlayerElement : FrameworkElement
     {
         private IMediaPlaybackSource _source;
@@ -456,6 +569,8 @@ namespace Windows.UI.Xaml.Controls
                 _source = value;
                 if (value != null && MediaPlayer == null)
                     MediaPlayer = new MediaPlayer();
+                if (MediaPlayer != null)
+                    MediaPlayer.Source = value;
             }
         }
     }
@@ -505,6 +620,43 @@ namespace Windows.UI.Xaml.Controls
 
 namespace Windows.UI.Xaml.Controls.Primitives
 {
+    public class ButtonBase : ContentControl
+    {
+        public event RoutedEventHandler Click;
+
+        internal void OnClick() => Click?.Invoke(this, new RoutedEventArgs());
+    }
+
+    /// <summary>Raises Checked or Unchecked as IsChecked changes, whoever changes it.</summary>
+    public class ToggleButton : ButtonBase
+    {
+        private bool? _isChecked = false;
+
+        public bool? IsChecked
+        {
+            get => _isChecked;
+            set
+            {
+                if (_isChecked == value)
+                    return;
+                _isChecked = value;
+                if (value == true)
+                    Checked?.Invoke(this, new RoutedEventArgs());
+                else if (value == false)
+                    Unchecked?.Invoke(this, new RoutedEventArgs());
+            }
+        }
+
+        public event RoutedEventHandler Checked;
+        public event RoutedEventHandler Unchecked;
+
+        internal void Toggle()
+        {
+            IsChecked = IsChecked != true;
+            OnClick();
+        }
+    }
+
     /// <summary>Shows its child above the window's content while open.</summary>
     public sealed class Popup : FrameworkElement
     {
@@ -565,6 +717,10 @@ namespace Windows.UI.Xaml.Controls.Primitives
 
 namespace Windows.UI.Xaml.Media
 {
+    public class ImageSource : DependencyObject
+    {
+    }
+
     public static class VisualTreeHelper
     {
         public static int GetChildrenCount(DependencyObject reference)
@@ -589,7 +745,7 @@ namespace Windows.UI.Xaml.Media
 namespace Windows.UI.Xaml.Media.Imaging
 {
     /// <summary>An image by its source file; nothing is decoded.</summary>
-    public sealed class BitmapImage : DependencyObject
+    public sealed class BitmapImage : ImageSource
     {
         public BitmapImage(Uri uriSource) => UriSource = uriSource;
 
@@ -677,8 +833,33 @@ namespace Windows.UI.Xaml.Data
 
 namespace Windows.UI.Xaml.Input
 {
+    public delegate void TappedEventHandler(object sender, TappedRoutedEventArgs e);
+
     public sealed class TappedRoutedEventArgs : RoutedEventArgs
     {
+    }
+}
+
+namespace Windows.UI.Xaml.Automation.Peers
+{
+    /// <summary>Presses its button as a person would: the button raises Click.</summary>
+    public class ButtonAutomationPeer
+    {
+        private readonly Button _owner;
+
+        public ButtonAutomationPeer(Button owner) => _owner = owner;
+
+        public void Invoke() => _owner.OnClick();
+    }
+
+    /// <summary>Toggles its toggle button as a person would: IsChecked flips, then Click is raised.</summary>
+    public class ToggleButtonAutomationPeer
+    {
+        private readonly ToggleButton _owner;
+
+        public ToggleButtonAutomationPeer(ToggleButton owner) => _owner = owner;
+
+        public void Toggle() => _owner.Toggle();
     }
 }
 

@@ -1,6 +1,6 @@
 // Stands in for what the XAML compiler generates from CmpPopupWindow.xaml: the base class of the
 // XAML root, a field for each x:Name, and InitializeComponent(), which builds the elements
-// down to the named ones. Property bindings, data templates and clicks are left out.
+// down to the named ones; the XAML has no event, binding or template.
 
 namespace DaltaNia.Controls.Cmp
 {

@@ -1,7 +1,7 @@
 // Stands in for what the XAML compiler generates from H5Loader.xaml: the base class of the
 // XAML root, a field for each x:Name, and InitializeComponent(), which builds the elements
-// down to the named ones. Property bindings, data templates and clicks are left out.
-// The web view gets the Loaded and Unloaded handlers the XAML binds.
+// down to the named ones.
+// The web view gets the Loaded and Unloaded handlers the XAML binds; the XAML has no other binding.
 
 namespace DaltaNia.Controls.Game
 {

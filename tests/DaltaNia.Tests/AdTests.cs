@@ -3,6 +3,7 @@ using DaltaNia.Models;
 using DaltaNia.Services.Core.Common;
 using DaltaNia.Utilities;
 using DaltaNia.Utilities.Cache;
+using Microsoft.UI.Xaml.Controls;
 using Windows.Storage;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -35,6 +36,8 @@ namespace DaltaNia.Tests
             Assert.InRange((DateTime.UtcNow - replacedAt).TotalSeconds, 1, 4);
             Assert.Equal(new Uri(Media + "web/banner.html"), Assert.Single(vm.BannerAdList).Url);
             Assert.Equal(0, vm.SelectedIndex);
+            await StandIn.WaitUntil(() => Shown(mark, "banner-1").Contains("res-banner-web"));
+            Assert.Equal(Media + "web/banner.html", StandIn.Tree(Open<BannerAdControl>()).OfType<WebView2>().Single().Source.AbsoluteUri);
 
             Assert.True(AdManager.CloseAd("banner-1"));
             Assert.True((await showing).ReturnValue);
@@ -139,7 +142,7 @@ namespace DaltaNia.Tests
                 }
                 else
                 {
-                    control.Vm.ManuallyClose();
+                    StandIn.Press(control, 1);
                     await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("type=closed unit=interstitial-1")));
                 }
 
@@ -171,15 +174,17 @@ namespace DaltaNia.Tests
                 Window.Current.Content = panel;
                 var showingFeed = Show("feed-1", AdType.Feed, new FeedAdSettingOptions { Container = panel });
                 var showingInterstitial = Show("interstitial-1", AdType.Interstitial);
-                var feed = ((FeedAdControl)panel.Children.Single()).Vm;
-                var interstitial = Open<InterstitialAdControl>().Vm;
-                await StandIn.WaitUntil(() => feed.AdList.Count == 1 && interstitial.AdList.Count == 1);
+                var feed = (FeedAdControl)panel.Children.Single();
+                var interstitial = Open<InterstitialAdControl>();
+                await StandIn.WaitUntil(() => feed.Vm.AdList.Count == 1 && interstitial.Vm.AdList.Count == 1);
                 var mark = StandIn.LogMark;
 
-                Console.SetOut(launched);
-                await feed.AdList[0].ClickAdAsync();
+                Console.SetOut(TextWriter.Synchronized(launched));
+                StandIn.Tap(feed);
+                await StandIn.WaitUntil(() => clicked != null);
                 Assert.Equal(("feed-1", "res-feed-image", "mat-feed-image", ""), (clicked.UnitId, clicked.ResourceId, clicked.MaterialId, clicked.RewardId));
-                await interstitial.AdList[0].ClickAdAsync();
+                StandIn.Tap(interstitial);
+                await StandIn.WaitUntil(() => clicked.UnitId == "interstitial-1");
                 Console.SetOut(output);
 
                 Assert.Equal(new[]
@@ -187,7 +192,6 @@ namespace DaltaNia.Tests
                     "Launcher.LaunchUriAsync: ms-windows-store://pdp/?ProductId=9NPUZZLEQST1&cid=ad-feed-1:res-feed-image",
                     "Launcher.LaunchUriAsync: " + Media + "landing/racing.html?cid=ad-interstitial-1:res-interstitial-image",
                 }, launched.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
-                Assert.Equal("interstitial-1", clicked.UnitId);
                 Assert.Contains(StandIn.LogSince(mark), l => l.Contains("type=clicked unit=feed-1 resource=res-feed-image"));
                 Assert.Contains(StandIn.LogSince(mark), l => l.Contains("type=clicked unit=interstitial-1"));
 
@@ -199,6 +203,65 @@ namespace DaltaNia.Tests
             {
                 Console.SetOut(output);
                 AdManager.ClickAdEvent -= click;
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task RewardVideo_CountsDownItsDuration_ToCompleted_AnEarlierCloseWarnsAndKeepsItOpen(bool closeEarly)
+        {
+            await Initialize();
+            var mark = StandIn.LogMark;
+            var showing = Show("reward-1", AdType.Reward, AdManager.GetDefaultSettingOptions(AdType.Reward, "video", null));
+            var control = Open<RewardAdControl>();
+            await StandIn.WaitUntil(() => control.Vm.TipsContent == "3S"); // the video's duration, from its file
+            var opened = DateTime.UtcNow;
+            var output = Console.Out;
+            var dialog = new StringWriter();
+            try
+            {
+                if (closeEarly)
+                {
+                    Console.SetOut(TextWriter.Synchronized(dialog));
+                    StandIn.Press(control, 1);
+                    await Task.Delay(1500);
+                    Assert.StartsWith("[MessageDialog] Close the ad?", dialog.ToString());
+                    Assert.Equal("3S", control.Vm.TipsContent);
+                    Assert.False(showing.IsCompleted);
+                    Assert.Same(control, Open<RewardAdControl>());
+                    return;
+                }
+
+                await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("type=completed unit=reward-1 resource=res-reward-video")));
+                Assert.InRange((DateTime.UtcNow - opened).TotalSeconds, 2.5, 5);
+                StandIn.Press(control, 1);
+                Assert.True((await showing).ReturnValue);
+                await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("type=closed unit=reward-1 resource=res-reward-video")));
+                Assert.DoesNotContain(control, OpenPopupChildren());
+            }
+            finally
+            {
+                Console.SetOut(output);
+                AdManager.CloseAd("reward-1");
+            }
+        }
+
+        [Fact]
+        public async Task RewardVideo_ThatCantBeOpened_ClosesTheAd()
+        {
+            await Initialize();
+            var cached = CachePath("FileCache", "Reward/reward-1", Media + "video/reward-640x360.mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(cached));
+            File.WriteAllText(cached, "not a video");
+            try
+            {
+                Assert.True((await Show("reward-1", AdType.Reward, AdManager.GetDefaultSettingOptions(AdType.Reward, "video", null))).ReturnValue);
+                Assert.DoesNotContain(OpenPopupChildren(), c => c is RewardAdControl);
+            }
+            finally
+            {
+                File.Delete(cached);
             }
         }
 

@@ -214,7 +214,8 @@ namespace DaltaNia.Tests
                     "{\"unitId\":\"reward-1\",\"resourceId\":\"res-reward-web\",\"materialId\":\"mat-reward-web\",\"rewardId\":\"reward-5-gems\"}");
                 await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("/ad/unit/event -> 200 type=completed unit=reward-1 resource=res-reward-web material=mat-reward-web reward=reward-5-gems")));
 
-                await ad.Vm.AdList[0].ClickAdAsync();
+                StandIn.Tap(ad);
+                await StandIn.WaitUntil(() => view.ExecutedScripts.Count == 2);
                 Assert.True(AdManager.CloseAd("interstitial-1"));
                 await StandIn.WaitUntil(() => view.ExecutedScripts.Count == 3);
                 Assert.Equal(new[]
@@ -242,8 +243,8 @@ namespace DaltaNia.Tests
             var control = InPopups<PopupWebViewControl>();
             var popup = OpenPopups().Single(p => p.Child == control);
             var view = Find<WebView2>(control);
-            await StandIn.WaitUntil(() => HasBridge(view));
-            Assert.Equal(url, control.Vm.Url);
+            await StandIn.WaitUntil(() => HasBridge(view) && view.DocumentText != null);
+            Assert.Equal(new Uri(url), view.Source);
 
             PageCalls(view, "feedback", "{\"commandType\":\"closeWindow\"}");
 
@@ -262,11 +263,10 @@ namespace DaltaNia.Tests
             {
                 RewardAdControl control = null;
                 await StandIn.WaitUntil(() => (control = InPopups<RewardAdControl>()) != null && control.Vm.AdList.Count == 1);
-                var item = control.Vm.AdList[0];
-                Assert.Equal("https://media.adservice.example/web/reward.html", item.Url.AbsoluteUri);
-                var view = new WebView2(); // the web ad's data template plays this part on Windows
-                item.OnWebViewControlLoaded(view, new RoutedEventArgs());
-                await StandIn.WaitUntil(() => HasBridge(view));
+                var view = Find<WebView2>(control);
+                await StandIn.WaitUntil(() => HasBridge(view)
+                    && StandIn.LogSince(mark).Any(l => l.Contains("/ad/unit/event -> 200 type=shown unit=reward-1 resource=res-reward-web")));
+                Assert.Equal("https://media.adservice.example/web/reward.html", view.Source.AbsoluteUri);
                 var popup = OpenPopups().Single(p => p.Child == control);
 
                 PageCalls(view, "rewardedAd", "{\"commandType\":\"rewardedSlotReady\"}");
@@ -352,8 +352,7 @@ namespace DaltaNia.Tests
 
         private static IReadOnlyList<Popup> OpenPopups() => XamlTree.GetOpenPopups(Window.Current);
 
-        private static IEnumerable<DependencyObject> Tree(DependencyObject element) =>
-            new[] { element }.Concat(Enumerable.Range(0, XamlTree.GetChildrenCount(element)).SelectMany(i => Tree(XamlTree.GetChild(element, i))));
+        private static IEnumerable<DependencyObject> Tree(DependencyObject element) => StandIn.Tree(element);
 
         private static T Find<T>(DependencyObject root) where T : class => Tree(root).OfType<T>().FirstOrDefault();
 

@@ -2,7 +2,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using DaltaNiaAdService;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Automation.Peers;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Controls.Primitives;
 using Xunit;
+using XamlTree = Windows.UI.Xaml.Media.VisualTreeHelper;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -42,6 +47,18 @@ namespace DaltaNia.Tests
             ServerLog.ToString().Substring(mark).Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
         public static int LogMark => ServerLog.ToString().Length;
+
+        /// <summary>The element and all below it, in the order its view built them.</summary>
+        public static IEnumerable<DependencyObject> Tree(DependencyObject element) =>
+            new[] { element }.Concat(Enumerable.Range(0, XamlTree.GetChildrenCount(element)).SelectMany(i => Tree(XamlTree.GetChild(element, i))));
+
+        /// <summary>A person presses the view's n-th button (buttons and toggle buttons from 0, in the XAML's order).</summary>
+        public static void Press(DependencyObject view, int n) =>
+            new ButtonAutomationPeer((Button)Tree(view).OfType<ButtonBase>().ElementAt(n)).Invoke();
+
+        /// <summary>A person taps the ad the view shows.</summary>
+        public static void Tap(DependencyObject view) =>
+            Tree(view).OfType<UIElement>().First(e => e is Image or MediaPlayerElement).Tap();
 
         /// <summary>Waits until the condition holds, or fails after a few seconds.</summary>
         public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
