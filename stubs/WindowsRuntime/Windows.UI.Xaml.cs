@@ -130,6 +130,17 @@ namespace Windows.UI.Xaml
     /// <summary>Keeps parent links and raises Loaded/Unloaded when an element's place in the tree changes.</summary>
     internal static class ElementTree
     {
+        /// <summary>Puts the element in the parent's field in place of the one there, detaching that one and attaching the new one.</summary>
+        public static void Replace<T>(UIElement parent, ref T field, T value) where T : class
+        {
+            var old = field;
+            if (old == value)
+                return;
+            field = value;
+            Detach(parent, old as UIElement);
+            Attach(parent, value as UIElement);
+        }
+
         public static void Attach(UIElement parent, UIElement child)
         {
             if (child == null)
@@ -294,15 +305,7 @@ namespace Windows.UI.Xaml.Controls
         public UIElement Content
         {
             get => _content;
-            set
-            {
-                var old = _content;
-                if (old == value)
-                    return;
-                _content = value;
-                ElementTree.Detach(this, old);
-                ElementTree.Attach(this, value);
-            }
+            set => ElementTree.Replace(this, ref _content, value);
         }
 
         internal override IEnumerable<UIElement> TreeChildren
@@ -322,15 +325,7 @@ namespace Windows.UI.Xaml.Controls
         public object Content
         {
             get => _content;
-            set
-            {
-                var old = _content;
-                if (old == value)
-                    return;
-                _content = value;
-                ElementTree.Detach(this, old as UIElement);
-                ElementTree.Attach(this, value as UIElement);
-            }
+            set => ElementTree.Replace(this, ref _content, value);
         }
 
         internal override IEnumerable<UIElement> TreeChildren
@@ -484,15 +479,9 @@ namespace Windows.UI.Xaml.Controls
                 if (item == _shownItem)
                     return;
 
-                var old = _shown;
                 _shownItem = item;
-                _shown = null;
-                ElementTree.Detach(this, old);
-                if (item == null)
-                    return;
-                var template = ItemTemplateSelector?.SelectTemplate(item, this) ?? ItemTemplate;
-                _shown = template?.LoadContent(item);
-                ElementTree.Attach(this, _shown);
+                var template = item == null ? null : ItemTemplateSelector?.SelectTemplate(item, this) ?? ItemTemplate;
+                ElementTree.Replace(this, ref _shown, template?.LoadContent(item));
             }
         }
     }
@@ -668,15 +657,7 @@ namespace Windows.UI.Xaml.Controls.Primitives
         public UIElement Child
         {
             get => _child;
-            set
-            {
-                var old = _child;
-                if (old == value)
-                    return;
-                _child = value;
-                ElementTree.Detach(this, old);
-                ElementTree.Attach(this, value);
-            }
+            set => ElementTree.Replace(this, ref _child, value);
         }
 
         public bool IsOpen

@@ -1,8 +1,9 @@
 // Stands in for the binding code the XAML compiler generates for x:Bind, shared by the views' .g.cs files:
 // a view's bindings run once, as its root starts loading (after the code-behind has set the view model);
 // a one-way binding sets its target at once and again as its source raises PropertyChanged for the bound
-// property; a two-way IsChecked also writes the toggle's state back. And the ad views' three data templates
-// (image, web page, video), each bound to an AdvertisementDisplayItem as the views' XAML declares it.
+// property; the mute toggle's two-way IsChecked also writes the toggle's state back. And the ad views'
+// three data templates (image, web page, video), each bound to an AdvertisementDisplayItem as the views'
+// XAML declares it.
 using System;
 using System.ComponentModel;
 using DaltaNia.Models;
@@ -39,12 +40,6 @@ namespace DaltaNia.DaltaNia_XamlTypeInfo
                 };
         }
 
-        public static void TwoWay(ToggleButton toggle, Action<bool> setSource)
-        {
-            toggle.Checked += (sender, e) => setSource(true);
-            toggle.Unchecked += (sender, e) => setSource(false);
-        }
-
         // <Button Click="{x:Bind ...}" />
         public static Button Button(Action click)
         {
@@ -57,9 +52,16 @@ namespace DaltaNia.DaltaNia_XamlTypeInfo
         public static ToggleButton MuteButton(Action<bool> setIsMute, Action mediaMute, Action mediaUnmute)
         {
             var toggle = new ToggleButton();
-            TwoWay(toggle, setIsMute);
-            toggle.Checked += (sender, e) => mediaMute();
-            toggle.Unchecked += (sender, e) => mediaUnmute();
+            toggle.Checked += (sender, e) =>
+            {
+                setIsMute(true);
+                mediaMute();
+            };
+            toggle.Unchecked += (sender, e) =>
+            {
+                setIsMute(false);
+                mediaUnmute();
+            };
             return toggle;
         }
 
