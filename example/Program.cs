@@ -10,6 +10,7 @@
 //   scripts                     the scripts the SDK ran on that web view (the SDK calling the page)
 //   tap                         taps the ad shown in the newest ad view (the last open popup's child, else the panel's)
 //   press N                     presses the newest ad view's N-th button (buttons and toggle buttons from 0, in the XAML's order)
+//   answer N                    answers the message dialog now shown with its N-th command (from 0)
 //   wait SECONDS
 using DaltaNia;
 using DaltaNia.Models;
@@ -108,6 +109,13 @@ for (var i = 0; i < args.Length; i++)
                 new ToggleButtonAutomationPeer(toggle).Toggle();
             else if (button is Button { Visibility: Visibility.Visible } pressed)
                 new ButtonAutomationPeer(pressed).Invoke();
+            break;
+        }
+        case "answer":
+        {
+            var n = int.Parse(args[++i]);
+            var command = Windows.UI.Popups.MessageDialog.Answer(n);
+            Console.WriteLine($"answer {n}: " + (command == null ? "no dialog is shown" : command.Label));
             break;
         }
         case "wait":

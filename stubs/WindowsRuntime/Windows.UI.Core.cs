@@ -1,7 +1,8 @@
 // Stand-in for the Windows Runtime core window and view APIs: Windows.UI.Core,
 // Windows.ApplicationModel.Core, Windows.Graphics.Display, Windows.UI.ViewManagement and
 // Windows.UI.Popups. There is one window, always visible, the size of Window.Current; its
-// dispatcher runs work inline; a message dialog is written to standard output.
+// dispatcher runs work inline; a message dialog is written to standard output and stays open
+// until MessageDialog.Answer answers it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -171,9 +172,11 @@ namespace Windows.UI.Popups
         public object Id { get; set; }
     }
 
-    /// <summary>Writes what it would show to standard output; nobody answers, so no command is chosen.</summary>
+    /// <summary>Writes what it would show to standard output; it stays open until it is answered.</summary>
     public sealed class MessageDialog
     {
+        private static MessageDialog _shown;
+        private readonly TaskCompletionSource<IUICommand> _answered = new TaskCompletionSource<IUICommand>(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly string _content;
         private readonly string _title;
 
@@ -189,7 +192,21 @@ namespace Windows.UI.Popups
         {
             var buttons = string.Join(" ", Commands.Select(c => "[" + c.Label + "]"));
             Console.WriteLine("[MessageDialog] " + _title + ": " + _content + " " + buttons);
-            return Task.FromResult<IUICommand>(null).AsAsyncOperation();
+            _shown = this;
+            return _answered.Task.AsAsyncOperation();
+        }
+
+        /// <summary>Stand-in extra: a person's answer to the dialog now shown with its N-th command (from 0,
+        /// in the order they were added); invokes the command and returns it, or null when no dialog is shown.</summary>
+        public static IUICommand Answer(int index)
+        {
+            var dialog = _shown;
+            if (dialog == null) return null;
+            var command = dialog.Commands[index];
+            _shown = null;
+            command.Invoked?.Invoke(command);
+            dialog._answered.TrySetResult(command);
+            return command;
         }
     }
 }

@@ -209,7 +209,7 @@ namespace DaltaNia.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public async Task RewardVideo_CountsDownItsDuration_ToCompleted_AnEarlierCloseWarnsAndKeepsItOpen(bool closeEarly)
+        public async Task RewardVideo_CountsDownItsDuration_ToCompleted_AnEarlierCloseWarnsAndKeepsWatchingWhenAnswered(bool closeEarly)
         {
             await Initialize();
             var mark = StandIn.LogMark;
@@ -230,7 +230,9 @@ namespace DaltaNia.Tests
                     Assert.Equal("3S", control.Vm.TipsContent);
                     Assert.False(showing.IsCompleted);
                     Assert.Same(control, Open<RewardAdControl>());
-                    return;
+
+                    Assert.Equal("Keep watching", Windows.UI.Popups.MessageDialog.Answer(0).Label);
+                    opened = DateTime.UtcNow;
                 }
 
                 await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("type=completed unit=reward-1 resource=res-reward-video")));

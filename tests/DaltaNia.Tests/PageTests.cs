@@ -252,8 +252,10 @@ namespace DaltaNia.Tests
             Assert.DoesNotContain(popup, OpenPopups());
         }
 
-        [Fact]
-        public async Task RewardWebAd_PageHidesTheCloseButton_AsksBeforeTheReward_AndClosesTheAdOnceGranted()
+        [Theory]
+        [InlineData(0)] // "Keep watching": the page goes on, grants the reward and closes the ad
+        [InlineData(1)] // "Close": the ad closes at once
+        public async Task RewardWebAd_PageHidesTheCloseButton_AsksBeforeTheReward_AndClosesTheAdOnceGrantedOrAnswered(int answer)
         {
             Window.Current.Content = new Grid();
             await ApplicationManager2.Initialize(StandIn.AppId, StandIn.SecretKey);
@@ -288,13 +290,19 @@ namespace DaltaNia.Tests
                 Assert.False(shown.IsCompleted);
                 Assert.True(popup.IsOpen);
 
-                PageCalls(view, "rewardedAd", "{\"commandType\":\"rewardedSlotGranted\"}");
-                Assert.True(control.Vm.IsCompleted);
-                PageCalls(view, "rewardedAd", "{\"commandType\":\"rewardedSlotClosed\"}");
+                Assert.Equal(answer, Windows.UI.Popups.MessageDialog.Answer(answer).Id);
+                if (answer == 0)
+                {
+                    Assert.True(popup.IsOpen);
+                    PageCalls(view, "rewardedAd", "{\"commandType\":\"rewardedSlotGranted\"}");
+                    Assert.True(control.Vm.IsCompleted);
+                    PageCalls(view, "rewardedAd", "{\"commandType\":\"rewardedSlotClosed\"}");
+                    await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("/ad/unit/event -> 200 type=closed unit=reward-1 resource=res-reward-web")));
+                }
 
-                await StandIn.WaitUntil(() => shown.IsCompleted
-                    && StandIn.LogSince(mark).Any(l => l.Contains("/ad/unit/event -> 200 type=closed unit=reward-1 resource=res-reward-web")));
+                await StandIn.WaitUntil(() => shown.IsCompleted);
                 Assert.False(popup.IsOpen);
+                Assert.DoesNotContain(popup, OpenPopups());
             }
             finally
             {
