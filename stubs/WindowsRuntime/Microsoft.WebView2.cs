@@ -1,7 +1,9 @@
 // Stand-in for the WebView2 control (Microsoft.UI.Xaml.Controls.WebView2) and its core
 // (Microsoft.Web.WebView2.Core). Pages are fetched through the stand-in HTTP stack but not
 // rendered; there is no script engine, so scripts are kept, not run, and a page's side
-// (its calls to host objects, its requests for new windows) is played by the host.
+// (its calls to host objects, its requests for new windows) is played by the host. A page
+// that a navigation brings replaces the document: the scripts run in the one before it are
+// gone, and those added to run on each new document are run in it first.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +18,7 @@ namespace Microsoft.UI.Xaml.Controls
     public class WebView2 : Windows.UI.Xaml.Controls.Control
     {
         private readonly List<string> _scripts = new List<string>();
+        private readonly List<string> _documentCreatedScripts = new List<string>();
         private Uri _source;
         private int _navigations;
 
@@ -37,7 +40,7 @@ namespace Microsoft.UI.Xaml.Controls
         public event TypedEventHandler<WebView2, CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event TypedEventHandler<WebView2, CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
-        /// <summary>Stand-in extra: every script run in this view, through it or its CoreWebView2, in order.</summary>
+        /// <summary>Stand-in extra: every script run in the current document, through this view or its CoreWebView2, in order.</summary>
         public IReadOnlyList<string> ExecutedScripts
         {
             get
@@ -73,6 +76,12 @@ namespace Microsoft.UI.Xaml.Controls
             lock (_scripts)
                 _scripts.Add(javascriptCode);
             return Task.FromResult("null").AsAsyncOperation();
+        }
+
+        internal void AddDocumentCreatedScript(string javascriptCode)
+        {
+            lock (_scripts)
+                _documentCreatedScripts.Add(javascriptCode);
         }
 
         internal void Navigate(Uri uri)
@@ -119,6 +128,11 @@ namespace Microsoft.UI.Xaml.Controls
             else
             {
                 DocumentText = text;
+                lock (_scripts)
+                {
+                    _scripts.Clear();
+                    _scripts.AddRange(_documentCreatedScripts);
+                }
             }
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(isSuccess));
         }
@@ -159,6 +173,12 @@ namespace Microsoft.Web.WebView2.Core
         public IAsyncOperation<string> ExecuteScriptAsync(string javaScript)
         {
             return _owner.RunScript(javaScript);
+        }
+
+        public IAsyncOperation<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
+        {
+            _owner.AddDocumentCreatedScript(javaScript);
+            return Task.FromResult(Guid.NewGuid().ToString()).AsAsyncOperation();
         }
 
         public void AddHostObjectToScript(string name, object rawObject)

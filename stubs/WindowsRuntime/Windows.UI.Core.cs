@@ -82,6 +82,9 @@ namespace Windows.UI.Core
 
         public event TypedEventHandler<CoreWindow, WindowActivatedEventArgs> Activated;
         public event TypedEventHandler<CoreWindow, VisibilityChangedEventArgs> VisibilityChanged;
+
+        /// <summary>Stand-in extra: the player switches to the window, or away from it, and Activated is raised.</summary>
+        public void Activate(CoreWindowActivationState state) => Activated?.Invoke(this, new WindowActivatedEventArgs(state));
     }
 }
 

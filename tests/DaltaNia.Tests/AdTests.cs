@@ -26,8 +26,10 @@ namespace DaltaNia.Tests
 
             await StandIn.WaitUntil(() => vm.BannerAdList.FirstOrDefault()?.Source != null);
             var image = vm.BannerAdList[0];
-            Assert.Equal(CachePath("ImageCache", "Banner/banner-1", Media + "images/banner-728x90.png"), image.Source.UriSource.LocalPath);
-            Assert.True(File.Exists(image.Source.UriSource.LocalPath));
+            // The image control loads the app's cache folder by its ms-appdata address, not by a file path.
+            var file = Path.GetRelativePath(ApplicationData.Current.LocalCacheFolder.Path, CachePath("ImageCache", "Banner/banner-1", Media + "images/banner-728x90.png"));
+            Assert.Equal("ms-appdata:///localcache/" + file, image.Source.UriSource.AbsoluteUri);
+            Assert.True(File.Exists(Path.Combine(ApplicationData.Current.LocalCacheFolder.Path, file)));
             await StandIn.WaitUntil(() => Shown(mark, "banner-1").Contains("res-banner-image"));
 
             // The token's rotation interval (2 s) brings the unit's next ad: the web ad, in place of the image.
@@ -106,12 +108,23 @@ namespace DaltaNia.Tests
             var mark = StandIn.LogMark;
             var showing = Show("fullscreen-1", AdType.FullScreen);
             await StandIn.WaitUntil(() => Shown(mark, "fullscreen-1").Contains("res-fullscreen-image"));
-            var vm = Open<FullScreenAdControl>().Vm;
+            var control = Open<FullScreenAdControl>();
+            var vm = control.Vm;
             Assert.Equal("res-fullscreen-image", vm.CurrentAdvertisement.Ad.ResourceId);
             Assert.Equal(Media + "landing/racing.html?from=fullscreen", vm.CurrentAdvertisement.Ad.Redirect.Webpage);
 
             AdManager.CloseAd("fullscreen-1");
             Assert.True((await showing).ReturnValue);
+
+            // The same control shown again keeps its new ad open: the first show's fade-out handler is gone.
+            mark = StandIn.LogMark;
+            var again = new TaskCompletionSource<ProcessResult>();
+            control.Show("fullscreen-1", again, AdManager.GetDefaultSettingOptions(AdType.FullScreen, null, null));
+            await StandIn.WaitUntil(() => vm.Tcs == again && Shown(mark, "fullscreen-1").Contains("res-fullscreen-image"));
+            Assert.Contains(control, OpenPopupChildren());
+            Assert.False(again.Task.IsCompleted);
+            control.Close();
+            Assert.True((await again.Task).ReturnValue);
         }
 
         [Theory]
@@ -207,9 +220,10 @@ namespace DaltaNia.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public async Task RewardVideo_CountsDownItsDuration_ToCompleted_AnEarlierCloseWarnsAndKeepsWatchingWhenAnswered(bool closeEarly)
+        [InlineData(null)]
+        [InlineData(0)]
+        [InlineData(1)]
+        public async Task RewardVideo_CountsDownItsDuration_ToCompleted_AnEarlierCloseWarnsAndDoesAsAnswered(int? earlyCloseAnswer)
         {
             await Initialize();
             var mark = StandIn.LogMark;
@@ -221,7 +235,7 @@ namespace DaltaNia.Tests
             var dialog = new StringWriter();
             try
             {
-                if (closeEarly)
+                if (earlyCloseAnswer != null)
                 {
                     Console.SetOut(TextWriter.Synchronized(dialog));
                     StandIn.Press(control, 1);
@@ -230,6 +244,18 @@ namespace DaltaNia.Tests
                     Assert.Equal("3S", control.Vm.TipsContent);
                     Assert.False(showing.IsCompleted);
                     Assert.Same(control, Open<RewardAdControl>());
+
+                    if (earlyCloseAnswer == 1)
+                    {
+                        // Closed unrewarded: the window's later activation neither resumes its countdown nor reports it completed.
+                        Assert.Equal("Close", Windows.UI.Popups.MessageDialog.Answer(1).Label);
+                        Assert.True((await showing).ReturnValue);
+                        Windows.UI.Core.CoreWindow.GetForCurrentThread().Activate(Windows.UI.Core.CoreWindowActivationState.CodeActivated);
+                        await Task.Delay(4000);
+                        Assert.DoesNotContain(StandIn.LogSince(mark), l => l.Contains("type=completed unit=reward-1"));
+                        Assert.DoesNotContain(control, OpenPopupChildren());
+                        return;
+                    }
 
                     Assert.Equal("Keep watching", Windows.UI.Popups.MessageDialog.Answer(0).Label);
                     opened = DateTime.UtcNow;

@@ -182,6 +182,11 @@ namespace DaltaNia.Tests
                 var script = File.ReadAllText(Path.Combine(StandIn.Server.Data.SiteFolder("h5sdk"), "ads", "h5adsdk.js"));
                 Assert.Equal(new[] { script }, view.ExecutedScripts);
                 Assert.Contains(StandIn.LogSince(mark), l => l.StartsWith("GET ads.adprovider.example /ads/h5adsdk.js -> 200"));
+
+                // The script runs on each new document, so the game's page keeps the H5 SDK when it loads again.
+                view.CoreWebView2.Navigate(Game);
+                await StandIn.WaitUntil(() => navigated == 2);
+                Assert.Equal(new[] { script }, view.ExecutedScripts);
             }
             finally
             {
@@ -203,7 +208,7 @@ namespace DaltaNia.Tests
             {
                 H5GameManager2.Start(Game);
                 var view = Find<WebView2>(root);
-                await StandIn.WaitUntil(() => HasBridge(view));
+                await StandIn.WaitUntil(() => HasBridge(view) && view.DocumentText != null);
                 var mark = StandIn.LogMark;
 
                 PageCalls(view, "showAd", "{\"unitId\":\"interstitial-1\",\"adType\":4}");

@@ -28,6 +28,13 @@ namespace DaltaNia.Tests
             Assert.Contains("to/be/installed", log[1]);
         }
 
+        [Fact]
+        public async Task ScreenInfo_OnADesktop_IsTheVisibleWidthAndHeight()
+        {
+            await DaltaNia.Utilities.DeviceInfo.InitialScreenInfo();
+            Assert.Equal((1280d, 720d), (DaltaNia.Utilities.DeviceInfo.Info.ViewWidth, DaltaNia.Utilities.DeviceInfo.Info.ViewHeight));
+        }
+
         [Theory]
         [InlineData("no-such-app", false, 404)]
         [InlineData("test-app", true, 401)]

@@ -30,6 +30,17 @@ namespace DaltaNia.Tests
         }
 
         [Fact]
+        public void MultipartTransport_PutsItsTimestampInTheQuery_WithOrWithoutParameters()
+        {
+            var transport = MTransport.Create(MServiceManager.GetService<InitializationService>(), MTransportType.Multipart);
+            transport.Url = "https://ad-api.example/upload";
+            Assert.Matches(@"^https://ad-api\.example/upload\?_=\d+$", transport.GetBuildUrl());
+
+            transport.Parameters["unitId"] = "u 1";
+            Assert.Matches(@"^https://ad-api\.example/upload\?unitId=u%201&_=\d+$", transport.GetBuildUrl());
+        }
+
+        [Fact]
         public void MakeErrorResult_ListedCodeIsAnError_UnlistedCodeIsASuccess()
         {
             var listed = ErrorHandler.MakeErrorResult(ErrorHandler.ErrorCode.TransportError);

@@ -531,8 +531,8 @@ namespace DaltaNia.Utilities
                 else
                 {
                     var appview = ApplicationView.GetForCurrentView();
-                    DeviceInfo.Info.ViewHeight = appview.VisibleBounds.X + appview.VisibleBounds.Width;
-                    DeviceInfo.Info.ViewWidth = appview.VisibleBounds.Y + appview.VisibleBounds.Height;
+                    DeviceInfo.Info.ViewHeight = appview.VisibleBounds.Y + appview.VisibleBounds.Height;
+                    DeviceInfo.Info.ViewWidth = appview.VisibleBounds.X + appview.VisibleBounds.Width;
                 }
             });
         }

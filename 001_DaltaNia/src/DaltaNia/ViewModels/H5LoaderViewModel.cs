@@ -57,13 +57,13 @@ namespace DaltaNia.ViewModels
             webview.NavigationCompleted += Webview_NavigationCompleted;
 
             await webview.EnsureCoreWebView2Async();
-            webview.CoreWebView2.Navigate(Url);
 
             string jsCode = await PrepareScriptAsync();
             if (!string.IsNullOrEmpty(jsCode))
             {
-                await webview.CoreWebView2.ExecuteScriptAsync(jsCode);
+                await webview.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(jsCode);
             }
+            webview.CoreWebView2.Navigate(Url);
 
             _bridge = new AdHostBridge();
             _bridge.MessageExchange += OnBridgeMessageExchange;

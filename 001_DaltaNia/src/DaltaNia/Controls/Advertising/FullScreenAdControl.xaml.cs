@@ -43,8 +43,10 @@ namespace DaltaNia.Controls.Advertising
             void FadeInHandler() => DispatcherHelper.SafeInvoke(() => FadeInBehavior.Begin());
 
             FadeOutBehavior.Begin();
-            FadeOutBehavior.Completed += async (sender, o) =>
+            EventHandler<object> fadeOutCompleted = null;
+            FadeOutBehavior.Completed += fadeOutCompleted = async (sender, o) =>
             {
+                FadeOutBehavior.Completed -= fadeOutCompleted;
                 Vm.Init(adUnitId, AdCategory.FullScreen, tcs, options, FadeInHandler);
                 _onShowAction?.Invoke();
                 var result = await tcs.Task;

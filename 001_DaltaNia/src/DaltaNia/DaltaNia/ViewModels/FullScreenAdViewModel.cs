@@ -330,7 +330,7 @@ namespace DaltaNia.ViewModels
         {
             if (args.Error != null)
             {
-                Close();
+                DispatcherHelper.SafeInvoke(Close);
                 return;
             }
             var adIndo = AdList.FirstOrDefault();
@@ -341,7 +341,9 @@ namespace DaltaNia.ViewModels
             {
                 IsMuteVisible = true;
                 var coreWindow = CoreWindow.GetForCurrentThread();
+                coreWindow.Activated -= OnWindowActivated;
                 coreWindow.Activated += OnWindowActivated;
+                coreWindow.VisibilityChanged -= OnVisibilityChanged;
                 coreWindow.VisibilityChanged += OnVisibilityChanged;
             });
         }
@@ -614,6 +616,8 @@ namespace DaltaNia.ViewModels
 
             StopTimer();
             _stopCountDownTimer();
+            CoreWindow.GetForCurrentThread().Activated -= OnWindowActivated;
+            CoreWindow.GetForCurrentThread().VisibilityChanged -= OnVisibilityChanged;
 
             _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }

@@ -224,6 +224,8 @@ namespace DaltaNia.ViewModels
 
             StopTimer();
             _stopCountDownTimer();
+            CoreWindow.GetForCurrentThread().Activated -= OnWindowActivated;
+            CoreWindow.GetForCurrentThread().VisibilityChanged -= OnVisibilityChanged;
 
             _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }
@@ -418,7 +420,7 @@ namespace DaltaNia.ViewModels
         {
             if (args.Error != null)
             {
-                Close();
+                DispatcherHelper.SafeInvoke(Close);
                 return;
             }
 
@@ -436,7 +438,9 @@ namespace DaltaNia.ViewModels
                 IsMuteVisible = true;
 
                 var window = CoreWindow.GetForCurrentThread();
+                window.Activated -= OnWindowActivated;
                 window.Activated += OnWindowActivated;
+                window.VisibilityChanged -= OnVisibilityChanged;
                 window.VisibilityChanged += OnVisibilityChanged;
             });
         }

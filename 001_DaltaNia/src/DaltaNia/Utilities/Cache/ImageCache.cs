@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Windows.Storage;
 using Windows.UI.Xaml.Media.Imaging;
 
 namespace DaltaNia.Utilities.Cache
@@ -11,9 +12,13 @@ namespace DaltaNia.Utilities.Cache
     {
         public static ImageCache Instance { get; } = new ImageCache();
 
+        /// <summary>
+        /// 沙盒中的图片控件不加载本地文件路径, 用缓存目录的 ms-appdata 地址
+        /// </summary>
         protected override Task<BitmapImage> LoadAsync(string filePath)
         {
-            return Task.FromResult(new BitmapImage(new Uri(filePath)));
+            var relativePath = filePath.Substring(ApplicationData.Current.LocalCacheFolder.Path.Length).Replace('\\', '/').TrimStart('/');
+            return Task.FromResult(new BitmapImage(new Uri("ms-appdata:///localcache/" + relativePath)));
         }
     }
 }

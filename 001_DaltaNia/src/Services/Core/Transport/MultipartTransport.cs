@@ -124,7 +124,7 @@ namespace DaltaNia.Services.Core.Transport
                 }
             }
             
-            sb.Append("_=");
+            sb.Append(Parameters.Count > 0 ? "_=" : "?_=");
             var id = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
             sb.Append(id);
 

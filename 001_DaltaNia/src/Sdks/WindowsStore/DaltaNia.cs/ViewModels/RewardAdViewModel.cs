@@ -216,6 +216,8 @@ namespace DaltaNia.ViewModels
             Tcs.TrySetResult(new ProcessResult());
 
             _stopCountDownTimer();
+            CoreWindow.GetForCurrentThread().Activated -= OnWindowActivated;
+            CoreWindow.GetForCurrentThread().VisibilityChanged -= OnVisibilityChanged;
 
             _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }
@@ -367,7 +369,7 @@ namespace DaltaNia.ViewModels
         {
             if (args.Error != null)
             {
-                Close();
+                DispatcherHelper.SafeInvoke(Close);
                 return;
             }
 
@@ -380,7 +382,9 @@ namespace DaltaNia.ViewModels
             DispatcherHelper.SafeInvoke(() =>
             {
                 IsMuteVisible = true;
+                CoreWindow.GetForCurrentThread().Activated -= OnWindowActivated;
                 CoreWindow.GetForCurrentThread().Activated += OnWindowActivated;
+                CoreWindow.GetForCurrentThread().VisibilityChanged -= OnVisibilityChanged;
                 CoreWindow.GetForCurrentThread().VisibilityChanged += OnVisibilityChanged;
             });
         }

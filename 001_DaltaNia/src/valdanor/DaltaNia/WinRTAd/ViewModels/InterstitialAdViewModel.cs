@@ -143,6 +143,8 @@ namespace DaltaNia.ViewModels
 
             StopTimer();
             _stopCountDownTimer();
+            CoreWindow.GetForCurrentThread().Activated -= OnWindowActivated;
+            CoreWindow.GetForCurrentThread().VisibilityChanged -= OnVisibilityChanged;
 
             _closeHandler?.Invoke(new AdCloseEventArgs2 { UnitId = AdUnitId });
         }
@@ -252,7 +254,7 @@ namespace DaltaNia.ViewModels
         {
             if (args.Error != null)
             {
-                Close();
+                DispatcherHelper.SafeInvoke(Close);
                 return;
             }
 
@@ -266,9 +268,11 @@ namespace DaltaNia.ViewModels
 
                 // Activated
                 var window = CoreWindow.GetForCurrentThread();
+                window.Activated -= OnWindowActivated;
                 window.Activated += OnWindowActivated;
 
                 // Visibility
+                window.VisibilityChanged -= OnVisibilityChanged;
                 window.VisibilityChanged += OnVisibilityChanged;
             });
         }
