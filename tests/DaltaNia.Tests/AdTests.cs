@@ -27,9 +27,9 @@ namespace DaltaNia.Tests
             await StandIn.WaitUntil(() => vm.BannerAdList.FirstOrDefault()?.Source != null);
             var image = vm.BannerAdList[0];
             // The image control loads the app's cache folder by its ms-appdata address, not by a file path.
-            var file = Path.GetRelativePath(ApplicationData.Current.LocalCacheFolder.Path, CachePath("ImageCache", "Banner/banner-1", Media + "images/banner-728x90.png"));
-            Assert.Equal("ms-appdata:///localcache/" + file, image.Source.UriSource.AbsoluteUri);
-            Assert.True(File.Exists(Path.Combine(ApplicationData.Current.LocalCacheFolder.Path, file)));
+            var cached = CachePath("ImageCache", "Banner/banner-1", Media + "images/banner-728x90.png");
+            Assert.Equal("ms-appdata:///localcache/" + Path.GetRelativePath(ApplicationData.Current.LocalCacheFolder.Path, cached), image.Source.UriSource.AbsoluteUri);
+            Assert.True(File.Exists(cached));
             await StandIn.WaitUntil(() => Shown(mark, "banner-1").Contains("res-banner-image"));
 
             // The token's rotation interval (2 s) brings the unit's next ad: the web ad, in place of the image.
