@@ -111,7 +111,7 @@ namespace DaltaNia.ViewModels
 
         public async void ShowProvider()
         {
-            var result = await Launcher.LaunchUriAsync(new Uri(@"https://www.adnetwork.example/en/adcenter/principal.html"));
+            await Launcher.LaunchUriAsync(new Uri(@"https://www.adnetwork.example/en/adcenter/principal.html"));
         }
 
         public void ShowFeedback()
@@ -136,8 +136,8 @@ namespace DaltaNia.ViewModels
                 return;
             }
 
-            var adService = new AdApi();
-            var result = await adService.GetAdAsync(AdUnitId, string.IsNullOrEmpty(MediaType) ? null : MediaType, 1);
+            var adApi = new AdApi();
+            var result = await adApi.GetAdAsync(AdUnitId, string.IsNullOrEmpty(MediaType) ? null : MediaType, 1);
 
             if (!result.ReturnValue)
             {

@@ -174,10 +174,10 @@ namespace DaltaNia.ViewModels
         {
             base.Init(adUnit, adType, tcs, options);
 
-            var temporaryCachePaths = new List<string>();
-            await ImageCache.Instance.ClearAsync(ImageCache.Instance.CacheDuration, CachePath, temporaryCachePaths);
-            temporaryCachePaths.Clear();
-            await FileCache.Instance.ClearAsync(FileCache.Instance.CacheDuration, CachePath, temporaryCachePaths);
+            var removedKeys = new List<string>();
+            await ImageCache.Instance.ClearAsync(ImageCache.Instance.CacheDuration, CachePath, removedKeys);
+            removedKeys.Clear();
+            await FileCache.Instance.ClearAsync(FileCache.Instance.CacheDuration, CachePath, removedKeys);
 
             await GetNextAd();
             if (!Tcs.Task.IsCompleted)
@@ -274,7 +274,7 @@ namespace DaltaNia.ViewModels
                 return;
             }
 
-            Advertisement ad = ((List<Advertisement>)data).FirstOrDefault();
+            Advertisement ad = data.FirstOrDefault();
             if (ad?.Media == null)
             {
                 Close();
@@ -381,8 +381,8 @@ namespace DaltaNia.ViewModels
 
             AdList.Clear();
 
-            string filePath = media.Url;
-            var storageFile = await FileCache.Instance.GetFromCacheAsync(new Uri(filePath), CachePath);
+            string url = media.Url;
+            var storageFile = await FileCache.Instance.GetFromCacheAsync(new Uri(url), CachePath);
             var source = MediaSource.CreateFromStorageFile(storageFile);
 
             source.OpenOperationCompleted += Media_OpenOperationCompleted;
@@ -448,7 +448,7 @@ namespace DaltaNia.ViewModels
         #region WindowActivatedEvent
         void OnWindowActivated(CoreWindow sender, WindowActivatedEventArgs args)
         {
-            _isActivated = (args.WindowActivationState == CoreWindowActivationState.Deactivated) ? false : true;
+            _isActivated = args.WindowActivationState != CoreWindowActivationState.Deactivated;
             _tryUpdateCounterState();
         }
 

@@ -260,15 +260,15 @@ namespace DaltaNia.ViewModels
         {
             var ad = AdList[SelectedIndex];
             if (ad == null) return;
-            AdManager.ShowPopupWebView($"https://feedback.adcenter.example?did={DaltaNia.Utilities.DeviceInfo.Info.DeviceId}&sessionId={ApplicationManager2.AccessToken?.SessionId}&token={ApplicationManager2.AccessToken?.Token}&appId={ApplicationManager2.AppId}&unitId={ad.AdUnitId}&resourceId={ad.Ad?.ResourceId}&materialId={ad.Ad?.MaterialId}");
+            AdManager.ShowPopupWebView($"https://feedback.adcenter.example?did={Info.DeviceId}&sessionId={ApplicationManager2.AccessToken?.SessionId}&token={ApplicationManager2.AccessToken?.Token}&appId={ApplicationManager2.AppId}&unitId={ad.AdUnitId}&resourceId={ad.Ad?.ResourceId}&materialId={ad.Ad?.MaterialId}");
         }
 
         public void ManuallyClose()
         {
-            var t = AdList[SelectedIndex];
-            if (t != null)
+            var ad = AdList[SelectedIndex];
+            if (ad != null)
             {
-                t.ReportClose();
+                ad.ReportClose();
             }
             Close();
         }
@@ -307,15 +307,15 @@ namespace DaltaNia.ViewModels
                 return;
             }
 
-            var mad = new AdApi();
-            var req = await mad.GetAdAsync(AdUnitId, string.IsNullOrEmpty(MediaType) ? default : MediaType);
-            if (!req.ReturnValue)
+            var adApi = new AdApi();
+            var result = await adApi.GetAdAsync(AdUnitId, string.IsNullOrEmpty(MediaType) ? null : MediaType);
+            if (!result.ReturnValue)
             {
                 Close();
                 return;
             }
 
-            var ads = req.Tag as List<Advertisement>;
+            var ads = result.Tag as List<Advertisement>;
             if (ads == null)
             {
                 Close();

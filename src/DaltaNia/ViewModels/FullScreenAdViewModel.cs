@@ -21,10 +21,10 @@ namespace DaltaNia.ViewModels
         private bool _isMute = true;
         private bool _isActivated;
 
-        private const int TimerInterval = 5;
-        private int _countDown = TimerInterval;
+        private const int SkipCountDownSeconds = 5;
+        private int _countDown = SkipCountDownSeconds;
 
-        private DispatcherTimer _codeTimer;
+        private DispatcherTimer _skipTimer;
 
         private bool _isTipsEnable;
         
@@ -69,9 +69,9 @@ namespace DaltaNia.ViewModels
         {
             base.Init(adUnit, adType, tcs, options);
 
-            var radom = new Random().Next(3);
+            var random = new Random().Next(3);
 
-            if (radom == 0)
+            if (random == 0)
             {
                 if (!await TryGetCacheImageAd())
                 {
@@ -86,7 +86,7 @@ namespace DaltaNia.ViewModels
                     }
                 }
             }
-            else if (radom == 1)
+            else if (random == 1)
             {
                 if (!await TryGetCacheVideoAd())
                 {
@@ -292,8 +292,8 @@ namespace DaltaNia.ViewModels
         {
             if (!string.IsNullOrEmpty(AdUnitId))
             {
-                var mAd = new AdApi();
-                var apiReturn = await mAd.GetAdAsync(AdUnitId, string.IsNullOrEmpty(MediaType)?null:MediaType, 1);
+                var adApi = new AdApi();
+                var apiReturn = await adApi.GetAdAsync(AdUnitId, string.IsNullOrEmpty(MediaType)?null:MediaType, 1);
                 if (apiReturn.ReturnValue)
                 {
                     if (apiReturn.Tag is List<Advertisement> ads)
@@ -333,8 +333,8 @@ namespace DaltaNia.ViewModels
                 DispatcherHelper.SafeInvoke(Close);
                 return;
             }
-            var adIndo = AdList.FirstOrDefault();
-            adIndo?.SetMediaVolume(IsMute ? 0 : 1);
+            var adItem = AdList.FirstOrDefault();
+            adItem?.SetMediaVolume(IsMute ? 0 : 1);
             var duration =(int)(Math.Ceiling(sender.Duration.Value.TotalSeconds));
             _startCountDownTimer(duration);
             DispatcherHelper.SafeInvoke(() =>
@@ -350,7 +350,7 @@ namespace DaltaNia.ViewModels
 
         private void OnWindowActivated(CoreWindow sender, WindowActivatedEventArgs args)
         {
-            _isActivated = args.WindowActivationState == CoreWindowActivationState.Deactivated ? false : true;
+            _isActivated = args.WindowActivationState != CoreWindowActivationState.Deactivated;
             _tryUpdateCounterState();
         }
 
@@ -568,12 +568,12 @@ namespace DaltaNia.ViewModels
         private void StartTimer()
         {
             IsSkipIconVisible = false;
-            _codeTimer?.Stop();
-            if (_codeTimer == null)
+            _skipTimer?.Stop();
+            if (_skipTimer == null)
             {
-                _codeTimer = new DispatcherTimer();
-                _codeTimer.Interval = new TimeSpan(0, 0, 1);
-                _codeTimer.Tick += (sender, o) =>
+                _skipTimer = new DispatcherTimer();
+                _skipTimer.Interval = new TimeSpan(0, 0, 1);
+                _skipTimer.Tick += (sender, o) =>
                 {
                     if (_countDown > 0)
                     {
@@ -588,15 +588,15 @@ namespace DaltaNia.ViewModels
                 };
             }
 
-            _codeTimer.Start();
+            _skipTimer.Start();
             _isTipsEnable = false;
         }
 
         private void StopTimer()
         {
-            _countDown = TimerInterval;
+            _countDown = SkipCountDownSeconds;
             _isTipsEnable = true;
-            _codeTimer?.Stop();
+            _skipTimer?.Stop();
             TipsContent = ResourceLoaderHelper.GetString("SkipAd");
             IsSkipIconVisible = true;
         }

@@ -119,7 +119,7 @@ namespace DaltaNia.ViewModels
         /// <param name="e">The <see cref="AdHostBridgeExchangeArgs"/> instance containing the event data.</param>
         private void OnBridgeMessageExchange(object sender, AdHostBridgeExchangeArgs e)
         {
-            Deferral def = e.Deferral;
+            Deferral deferral = e.Deferral;
             string methodCall = e.Method;
             string param = e.Param;
 
@@ -136,7 +136,7 @@ namespace DaltaNia.ViewModels
             }
             finally
             {
-                def.Complete();
+                deferral.Complete();
             }
         }
 

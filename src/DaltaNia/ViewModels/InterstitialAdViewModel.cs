@@ -166,14 +166,14 @@ namespace DaltaNia.ViewModels
             var url = media.Url;
 
             // Image caches
-            var result = await ImageCache.Instance.GetFromCacheAsync(new Uri(url), CachePath);
+            var source = await ImageCache.Instance.GetFromCacheAsync(new Uri(url), CachePath);
 
             var item = new AdvertisementDisplayItem()
             {
                 AdUnitId = AdUnitId,
                 AdType = AdCategory.Interstitial,
                 Ad = advertisement,
-                Source = result,
+                Source = source,
                 ClickHandler = _clickHandler
             };
             AdList.Add(item);
@@ -222,8 +222,8 @@ namespace DaltaNia.ViewModels
             var url = media.Url;
 
             // File caches
-            var result = await FileCache.Instance.GetFromCacheAsync(new Uri(url), CachePath);
-            var mediaSource = MediaSource.CreateFromStorageFile(result);
+            var file = await FileCache.Instance.GetFromCacheAsync(new Uri(url), CachePath);
+            var mediaSource = MediaSource.CreateFromStorageFile(file);
             mediaSource.OpenOperationCompleted += Media_OpenOperationCompleted;
 
             var item = new AdvertisementDisplayItem()

@@ -68,21 +68,21 @@ namespace DaltaNia.ViewModels
         }
         private void OnBridgeMessageExchange(object sender, AdHostBridgeExchangeArgs e)
         {
-            var def = e.Deferral;
-            var msg = e.Method;
-            var args = e.Param;
+            var deferral = e.Deferral;
+            var method = e.Method;
+            var param = e.Param;
             try
             {
                 var exchanger = new MgExchanger
                 {
                     FeedbackAction = FeedbackAction
                 };
-                string result = exchanger.MgExchange(msg, args);
+                string result = exchanger.MgExchange(method, param);
                 e.Result = result;
             }
             finally
             {
-                def!.Complete();
+                deferral!.Complete();
             }
         }
 

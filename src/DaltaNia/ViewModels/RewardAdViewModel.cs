@@ -168,10 +168,10 @@ namespace DaltaNia.ViewModels
             base.Init(adUnit, adType, tcs, options);
             IsFeedbackVisible = IsCn;
 
-            var excludeList = new List<string>();
-            await ImageCache.Instance.ClearAsync(ImageCache.Instance.CacheDuration, CachePath, excludeList);
-            excludeList.Clear();
-            await FileCache.Instance.ClearAsync(FileCache.Instance.CacheDuration, CachePath, excludeList);
+            var removedKeys = new List<string>();
+            await ImageCache.Instance.ClearAsync(ImageCache.Instance.CacheDuration, CachePath, removedKeys);
+            removedKeys.Clear();
+            await FileCache.Instance.ClearAsync(FileCache.Instance.CacheDuration, CachePath, removedKeys);
 
             await GetNextAd();
         }
@@ -322,7 +322,7 @@ namespace DaltaNia.ViewModels
 
             var mediaUrl = media.Url;
             var file = await FileCache.Instance.GetFromCacheAsync(new Uri(mediaUrl), CachePath);
-            var mediaSource = MediaSource.CreateFromStorageFile((StorageFile)file);
+            var mediaSource = MediaSource.CreateFromStorageFile(file);
             mediaSource.OpenOperationCompleted += Media_OpenOperationCompleted;
 
             var item = new AdvertisementDisplayItem
@@ -373,8 +373,8 @@ namespace DaltaNia.ViewModels
                 return;
             }
 
-            var randomItem = AdList.FirstOrDefault();
-            randomItem?.SetMediaVolume(IsMute ? 0 : 1);
+            var adItem = AdList.FirstOrDefault();
+            adItem?.SetMediaVolume(IsMute ? 0 : 1);
 
             var duration = (int)Math.Ceiling(sender.Duration.Value.TotalSeconds);
 
