@@ -166,13 +166,13 @@ namespace DaltaNia.Models
 
                 if (ClickHandler != null)
                 {
-                    var gClick = new AdClickEventArgs2();
-                    gClick.UnitId = AdUnitId;
-                    gClick.ResourceId = Ad.ResourceId;
-                    gClick.MaterialId = Ad.MaterialId;
-                    gClick.RewardId = Ad.RewardId ?? string.Empty;
+                    var clickArgs = new AdClickEventArgs2();
+                    clickArgs.UnitId = AdUnitId;
+                    clickArgs.ResourceId = Ad.ResourceId;
+                    clickArgs.MaterialId = Ad.MaterialId;
+                    clickArgs.RewardId = Ad.RewardId ?? string.Empty;
 
-                    ClickHandler(gClick);
+                    ClickHandler(clickArgs);
                 }
             }
         }
@@ -263,8 +263,8 @@ namespace DaltaNia.Models
                 _bridge = new AdHostBridge();
                 _bridge.MessageExchange += OnBridgeMessageExchange;
 
-                var coreWebView2Wrapper = new DispatchAdapter();
-                webView.CoreWebView2.AddHostObjectToScript("MGADSDK", coreWebView2Wrapper.WrapObject(_bridge, coreWebView2Wrapper));
+                var dispatchAdapter = new DispatchAdapter();
+                webView.CoreWebView2.AddHostObjectToScript("MGADSDK", dispatchAdapter.WrapObject(_bridge, dispatchAdapter));
             }
         }
 

@@ -35,6 +35,6 @@ namespace DaltaNia.Models
         [ms::DataMember(Name = "installationTime")]
         public String InstallationTime { get; set; }
         [ms::DataMember(Name = "windowsStoreApp")]
-        public WindowsStoreApp WindowsStroreApp { get; set; }
+        public WindowsStoreApp WindowsStoreApp { get; set; }
     }
 }

@@ -47,8 +47,8 @@ namespace DaltaNia.Controls.Advertising
                 Vm.Init(adUnitId, AdCategory.Banner, tcs, options);
                 Window.Current.SizeChanged += Current_SizeChanged;
                 _onShowAction?.Invoke();
-                var close = await tcs.Task;
-                if(!close.ReturnValue) return;
+                var result = await tcs.Task;
+                if(!result.ReturnValue) return;
                 Close();
 
             }

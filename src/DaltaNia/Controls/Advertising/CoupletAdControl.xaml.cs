@@ -66,8 +66,8 @@ namespace DaltaNia.Controls.Advertising
             Windows.UI.Xaml.Window.Current.SizeChanged += Current_SizeChanged;
             _onShowAction?.Invoke();
 
-            var r = await tcs.Task;
-            if (r.ReturnValue)
+            var result = await tcs.Task;
+            if (result.ReturnValue)
             {
                 Close();
             }

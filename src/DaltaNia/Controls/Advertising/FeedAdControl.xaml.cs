@@ -46,24 +46,24 @@ namespace DaltaNia.Controls.Advertising
             {
                 _container = adSettingOptions.Container;
 
-                if (adSettingOptions.Container is Panel g)
+                if (adSettingOptions.Container is Panel panel)
                 {
-                    ContainerWidth = g.ActualWidth;
-                    ContainerHeight = g.ActualHeight;
-                    g.Children.Clear();
-                    g.Children.Add(this);
+                    ContainerWidth = panel.ActualWidth;
+                    ContainerHeight = panel.ActualHeight;
+                    panel.Children.Clear();
+                    panel.Children.Add(this);
                 }
-                else if (adSettingOptions.Container is ContentControl cc)
+                else if (adSettingOptions.Container is ContentControl contentControl)
                 {
-                    ContainerWidth = cc.ActualWidth;
-                    ContainerHeight = cc.ActualHeight;
-                    cc.Content = this;
+                    ContainerWidth = contentControl.ActualWidth;
+                    ContainerHeight = contentControl.ActualHeight;
+                    contentControl.Content = this;
                 }
-                else if (adSettingOptions.Container is UserControl uc)
+                else if (adSettingOptions.Container is UserControl userControl)
                 {
-                    ContainerWidth = uc.ActualWidth;
-                    ContainerHeight = uc.ActualHeight;
-                    uc.Content = this;
+                    ContainerWidth = userControl.ActualWidth;
+                    ContainerHeight = userControl.ActualHeight;
+                    userControl.Content = this;
                 }
                 else
                 {
@@ -128,11 +128,11 @@ namespace DaltaNia.Controls.Advertising
 
         private void OnVideoItemUnloaded(object sender, RoutedEventArgs e)
         {
-            MediaPlayerElement me = DaltaNia.Utilities.VisualTreeHelper.GetChild<MediaPlayerElement>(sender);
-            if (me is not null)
+            MediaPlayerElement mediaElement = DaltaNia.Utilities.VisualTreeHelper.GetChild<MediaPlayerElement>(sender);
+            if (mediaElement is not null)
             {
-                me.MediaPlayer?.Pause();
-                me.Source = null;
+                mediaElement.MediaPlayer?.Pause();
+                mediaElement.Source = null;
             }
         }
 

@@ -149,15 +149,11 @@ internal sealed partial class InterstitialAdControl : UserControl
         }
     }
 
-    private void OnControlLoaded(
-        global::System.Object sender,
-        global::Windows.UI.Xaml.RoutedEventArgs args)
+    private void OnControlLoaded(object sender, RoutedEventArgs args)
     {
         Vm?.OnLoaded();
     }
-    private void OnControlUnloaded(
-        global::System.Object sender,
-        global::Windows.UI.Xaml.RoutedEventArgs args)
+    private void OnControlUnloaded(object sender, RoutedEventArgs args)
     {
         Vm?.OnUnloaded();
     }

@@ -40,8 +40,8 @@ namespace DaltaNia
                 SecretKey = secretKey;
                 MTransport.AppId = appId;
                 MTransport.SecretKey = secretKey;
-                MInitialization m = new MInitialization();
-                ProcessResult result = await m.InitializeAsync(appId).ConfigureAwait(false);
+                MInitialization initialization = new MInitialization();
+                ProcessResult result = await initialization.InitializeAsync(appId).ConfigureAwait(false);
                 if (result.ReturnValue)
                 {
                     AccessToken2? accessToken = result.Tag as AccessToken2;
@@ -99,8 +99,8 @@ namespace DaltaNia
                         return ErrorHandler.MakeErrorResult(ErrorType.NoInit);
                     }
 
-                    MInitialization m = new MInitialization();
-                    ProcessResult result = await m.RefreshTokenAsync(AccessToken!.RefreshToken, AccessToken!.SessionId).ConfigureAwait(false);
+                    MInitialization initialization = new MInitialization();
+                    ProcessResult result = await initialization.RefreshTokenAsync(AccessToken!.RefreshToken, AccessToken!.SessionId).ConfigureAwait(false);
                     if (result.ReturnValue)
                     {
                         AccessToken2? accessToken = result.Tag as AccessToken2;
@@ -127,12 +127,12 @@ namespace DaltaNia
 
             try
             {
-                AdApi m = new AdApi();
-                ProcessResult result = await m.GetPendingInstallAppsAsync(AccessToken!.SessionId).ConfigureAwait(false);
+                AdApi adApi = new AdApi();
+                ProcessResult result = await adApi.GetPendingInstallAppsAsync(AccessToken!.SessionId).ConfigureAwait(false);
                 if (result.ReturnValue)
                 {
                     List<PendingInstallApp>? apps = result.Tag as List<PendingInstallApp>;
-                    await m.ReportInstallAsync(AccessToken!.SessionId, apps).ConfigureAwait(false);
+                    await adApi.ReportInstallAsync(AccessToken!.SessionId, apps).ConfigureAwait(false);
                 }
             }
             catch
