@@ -7,7 +7,7 @@ using Windows.UI.Xaml.Controls;
 
 namespace DaltaNia.Utilities
 {
-    internal class AdControltem
+    internal class AdControlItem
     {
         public string UnitId { get; set; }
         public AdCategory AdType { get; set; }
@@ -19,7 +19,7 @@ namespace DaltaNia.Utilities
     /// </summary>
     internal static class AdControlFactory
     {
-        private static Dictionary<string, AdControltem> adControls = new Dictionary<string, AdControltem>();
+        private static Dictionary<string, AdControlItem> adControls = new Dictionary<string, AdControlItem>();
 
         /// <summary>
         /// 创建广告控件
@@ -138,11 +138,11 @@ namespace DaltaNia.Utilities
             }
 
             // 将创建的广告控件添加到字典中
-            AdControltem adControltem = new AdControltem();
-            adControltem.UnitId = unitId;
-            adControltem.AdType = adType;
-            adControltem.AdControl = control;
-            adControls.Add(unitId, adControltem);
+            AdControlItem adControlItem = new AdControlItem();
+            adControlItem.UnitId = unitId;
+            adControlItem.AdType = adType;
+            adControlItem.AdControl = control;
+            adControls.Add(unitId, adControlItem);
             return control;
         }
 

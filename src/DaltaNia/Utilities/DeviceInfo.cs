@@ -182,15 +182,15 @@ namespace DaltaNia.Utilities
                     {
                         var bytes = new byte[id.Id.Length];
                         dataReader.ReadBytes(bytes);
-                        StringBuilder strBui = new StringBuilder();
+                        StringBuilder builder = new StringBuilder();
                         foreach (var item in bytes)
                         {
                             var str = item.ToString();
-                            if (1 == str.Length) strBui.Append("00" + str);
-                            else if (2 == str.Length) strBui.Append("0" + str);
-                            else strBui.Append(str);
+                            if (1 == str.Length) builder.Append("00" + str);
+                            else if (2 == str.Length) builder.Append("0" + str);
+                            else builder.Append(str);
                         }
-                        return strBui.ToString();
+                        return builder.ToString();
                     }
                 }
                 catch (Exception) { }
@@ -447,8 +447,8 @@ namespace DaltaNia.Utilities
             {
                 try
                 {
-                    EasClientDeviceInformation deviceInfomation = new EasClientDeviceInformation();
-                    DeviceId = Convert.ToBase64String(Encoding.ASCII.GetBytes(deviceInfomation.Id.ToString()));
+                    EasClientDeviceInformation deviceInformation = new EasClientDeviceInformation();
+                    DeviceId = Convert.ToBase64String(Encoding.ASCII.GetBytes(deviceInformation.Id.ToString()));
                 }
                 catch
                 {
@@ -571,34 +571,34 @@ namespace DaltaNia.Utilities
         #region 设备连接
         private void InitEssentialNetworkInfo()
         {
-            var netWorkInterfaces = NetworkInterface.GetAllNetworkInterfaces().Where(
+            var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces().Where(
                 ni => ni.OperationalStatus == OperationalStatus.Up
                 && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback);
 
-            foreach (var item in netWorkInterfaces)
+            foreach (var item in networkInterfaces)
             {
                 var properties = item.GetIPProperties();
                 var mac = item.GetPhysicalAddress().ToString();
                 if (IsVirtualByMacAddress(mac)) continue;
                 if (mac.Length >= 12)
                     LocalMacAddress = string.Join(":", Enumerable.Range(0, 6).Select(i => mac.Substring(i * 2, 2)));
-                var uip = properties.UnicastAddresses.FirstOrDefault(addr => addr.Address.AddressFamily == AddressFamily.InterNetwork);
-                if (uip != null)
+                var unicastAddress = properties.UnicastAddresses.FirstOrDefault(addr => addr.Address.AddressFamily == AddressFamily.InterNetwork);
+                if (unicastAddress != null)
                 {
-                    LocalIpV4 = uip.Address.ToString();
-                    LocalNetmask = uip.IPv4Mask.ToString();
+                    LocalIpV4 = unicastAddress.Address.ToString();
+                    LocalNetmask = unicastAddress.IPv4Mask.ToString();
                 }
-                uip = properties.UnicastAddresses.FirstOrDefault(
+                unicastAddress = properties.UnicastAddresses.FirstOrDefault(
                     addr => addr.Address.AddressFamily == AddressFamily.InterNetworkV6
                     && !addr.Address.IsIPv6LinkLocal);
-                if (uip != null)
-                    LocalIpV6 = uip.Address.ToString();
-                foreach (var gip in properties.GatewayAddresses)
+                if (unicastAddress != null)
+                    LocalIpV6 = unicastAddress.Address.ToString();
+                foreach (var gatewayAddress in properties.GatewayAddresses)
                 {
-                    if (gip.Address.AddressFamily == AddressFamily.InterNetwork)
-                        GatewayIpV4 = gip.Address.ToString();
+                    if (gatewayAddress.Address.AddressFamily == AddressFamily.InterNetwork)
+                        GatewayIpV4 = gatewayAddress.Address.ToString();
                     else
-                        GatewayIpV6 = gip.Address.ToString();
+                        GatewayIpV6 = gatewayAddress.Address.ToString();
                 }
             }
         }

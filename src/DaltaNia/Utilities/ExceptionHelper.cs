@@ -98,8 +98,7 @@ namespace DaltaNia.Utilities
                 StorageFile file = await ApplicationData.Current.LocalFolder.GetFileAsync("MGLog.txt");
                 if (file != null)
                 {
-                    string path = await FileIO.ReadTextAsync(file);
-                    return path;
+                    return await FileIO.ReadTextAsync(file);
                 }
                 else
                 {

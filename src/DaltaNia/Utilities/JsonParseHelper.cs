@@ -20,8 +20,7 @@ namespace DaltaNia.Utilities
                     object obj = ser.ReadObject(ms);
                     if (obj is T)
                     {
-                        T o = (T)obj;
-                        result = o;
+                        result = (T)obj;
                         return true;
                     }
                 }
@@ -48,8 +47,7 @@ namespace DaltaNia.Utilities
                     object obj = ser.ReadObject(ms);
                     if (obj is T)
                     {
-                        T o = (T)obj;
-                        result = o;
+                        result = (T)obj;
                         return true;
                     }
                 }

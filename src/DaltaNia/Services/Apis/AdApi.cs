@@ -86,11 +86,11 @@ namespace DaltaNia.Services.Apis
                     return false;
                 }
 
-                var filePath = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
-                var path1 = filePath.Substring(0, filePath.LastIndexOf("\\", StringComparison.Ordinal));
-                var path2 = path1.Substring(0, path1.LastIndexOf("\\", StringComparison.Ordinal) + 1);
+                var localFolderPath = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
+                var packageFolderPath = localFolderPath.Substring(0, localFolderPath.LastIndexOf("\\", StringComparison.Ordinal));
+                var packagesFolderPath = packageFolderPath.Substring(0, packageFolderPath.LastIndexOf("\\", StringComparison.Ordinal) + 1);
 
-                Directory.GetDirectories(path2 + pfn);
+                Directory.GetDirectories(packagesFolderPath + pfn);
                 return true;
             }
             catch (UnauthorizedAccessException)

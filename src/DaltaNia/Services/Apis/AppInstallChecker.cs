@@ -28,41 +28,41 @@ namespace DaltaNia.Services.Apis
                 orders = new[] { 5, 1, 2, 3, 4 };
             }
 
-            var expression = false;
+            var installed = false;
 
             foreach (var order in orders)
             {
                 switch (order)
                 {
                     case 1:
-                        expression = DetectCore(Wp8Local, pfn);
+                        installed = DetectCore(Wp8Local, pfn);
                         break;
                     case 2:
-                        expression = DetectCore(Wp8SdCard, pfn);
+                        installed = DetectCore(Wp8SdCard, pfn);
                         break;
                     case 3:
-                        expression = DetectCore(Wp81Local, pfn);
+                        installed = DetectCore(Wp81Local, pfn);
                         break;
                     case 4:
-                        expression = DetectCore(Wp81SdCard, pfn);
+                        installed = DetectCore(Wp81SdCard, pfn);
                         break;
                     case 5:
-                        expression = DetectCore(Info.Win10Local, pfn);
+                        installed = DetectCore(Info.Win10Local, pfn);
                         break;
                 }
 
-                if (expression)
+                if (installed)
                     break;
             }
 
-            return expression;
+            return installed;
         }
 
-        private static bool DetectCore(string path, string url)
+        private static bool DetectCore(string path, string pfn)
         {
             try
             {
-                Directory.GetDirectories(string.Format(path, url));
+                Directory.GetDirectories(string.Format(path, pfn));
                 return true;
             }
             catch (UnauthorizedAccessException)

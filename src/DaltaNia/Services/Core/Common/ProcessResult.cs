@@ -3,11 +3,11 @@ using Windows.Foundation.Metadata;
 
 namespace DaltaNia.Services.Core.Common
 {
-    [MarshalingBehaviorAttribute(MarshalingType.Agile)]
-    [ThreadingAttribute(ThreadingModel.Both)]
-    [VersionAttribute(16777216u)]
-    [ActivatableAttribute(16777216u)]
-    [StaticAttribute(typeof(IAsyncProcessResultStatic), 16777216u)]
+    [MarshalingBehavior(MarshalingType.Agile)]
+    [Threading(ThreadingModel.Both)]
+    [Version(16777216u)]
+    [Activatable(16777216u)]
+    [Static(typeof(IAsyncProcessResultStatic), 16777216u)]
 
     public sealed partial class ProcessResult : IAsyncProcessResultClass
     {

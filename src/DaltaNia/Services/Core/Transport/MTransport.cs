@@ -219,7 +219,7 @@ namespace DaltaNia.Services.Core.Transport
 
         public virtual string KochavaChecksum(string apiKey, string secret, string content)
         {
-            string KochavaChecksum = "";
+            string checksum = "";
             try
             {
                 var message = CryptographicBuffer.ConvertStringToBinary(content, BinaryStringEncoding.Utf8);
@@ -233,14 +233,14 @@ namespace DaltaNia.Services.Core.Transport
 
                 var privateFingerprintPartSig = CryptographicEngine.Sign(MacAlgorithmProvider.OpenAlgorithm(MacAlgorithmNames.HmacSha256).CreateKey(apiKeyBuffer), privateFingerprintPartBuffer);
                 // 5. Get the hex value of the mac
-                KochavaChecksum = CryptographicBuffer.EncodeToHexString(privateFingerprintPartSig);
+                checksum = CryptographicBuffer.EncodeToHexString(privateFingerprintPartSig);
             }
             catch 
             {
-                KochavaChecksum = "_";
+                checksum = "_";
             }
 
-            return KochavaChecksum;
+            return checksum;
         }
 
         public async Task<ProcessResult> RequestAsync()

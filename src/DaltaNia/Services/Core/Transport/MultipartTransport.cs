@@ -46,40 +46,38 @@ namespace DaltaNia.Services.Core.Transport
                     }
 
                     var multipart = new HttpMultipartFormDataContent();
-                    foreach (var content in MultipartParameters)
+                    foreach (var parameter in MultipartParameters)
                     {
-                        var sParam = content as StringParameter;
-                        if (sParam != null)
+                        var stringParameter = parameter as StringParameter;
+                        if (stringParameter != null)
                         {
-                            multipart.Add(new HttpStringContent(sParam.Value), sParam.Key);
+                            multipart.Add(new HttpStringContent(stringParameter.Value), stringParameter.Key);
                             continue;
                         }
-                        var tParam = content as StreamParameter;
-                        if (tParam != null)
+                        var streamParameter = parameter as StreamParameter;
+                        if (streamParameter != null)
                         {
-                            multipart.Add(new HttpStreamContent(tParam.Value), tParam.Key, tParam.FileName);
+                            multipart.Add(new HttpStreamContent(streamParameter.Value), streamParameter.Key, streamParameter.FileName);
                         }
                     }
 
                     httpRequestMessage.Content = multipart;
 
-                    var aa = await httpClient.SendRequestAsync(httpRequestMessage);
+                    var httpResponse = await httpClient.SendRequestAsync(httpRequestMessage);
 
-                    if (aa != null)
+                    if (httpResponse != null)
                     {
-                        if (aa.StatusCode == HttpStatusCode.Ok)
+                        if (httpResponse.StatusCode == HttpStatusCode.Ok)
                         {
-                            response = await aa.Content.ReadAsStringAsync();
+                            response = await httpResponse.Content.ReadAsStringAsync();
                         }
                         else
                         {
-                            var code = aa.StatusCode;
                             result = new ProcessResult()
                             {
-                                ErrorCode = (int)code
+                                ErrorCode = (int)httpResponse.StatusCode
                             };
-                            var tResult = await aa.Content.ReadAsStringAsync();
-                            result.ErrorMessage = tResult;
+                            result.ErrorMessage = await httpResponse.Content.ReadAsStringAsync();
                         }
                         
                     }
@@ -125,8 +123,8 @@ namespace DaltaNia.Services.Core.Transport
             }
             
             sb.Append(Parameters.Count > 0 ? "_=" : "?_=");
-            var id = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
-            sb.Append(id);
+            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
+            sb.Append(timestamp);
 
             return sb.ToString();
         }

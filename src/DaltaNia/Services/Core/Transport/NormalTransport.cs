@@ -57,9 +57,7 @@ namespace DaltaNia.Services.Core.Transport
                         }
                         else
                         {
-                            var statusCode = response.StatusCode;
-
-                            result = new Common.ProcessResult { ErrorCode = (int)statusCode, ErrorMessage = await response.Content.ReadAsStringAsync() };
+                            result = new Common.ProcessResult { ErrorCode = (int)response.StatusCode, ErrorMessage = await response.Content.ReadAsStringAsync() };
                         }
                     }
                 }
