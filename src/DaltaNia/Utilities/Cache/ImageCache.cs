@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Windows.Storage;
 using Windows.UI.Xaml.Media.Imaging;
@@ -17,7 +18,7 @@ namespace DaltaNia.Utilities.Cache
         /// </summary>
         protected override Task<BitmapImage> LoadAsync(string filePath)
         {
-            var relativePath = filePath.Substring(ApplicationData.Current.LocalCacheFolder.Path.Length).Replace('\\', '/').TrimStart('/');
+            var relativePath = Path.GetRelativePath(ApplicationData.Current.LocalCacheFolder.Path, filePath).Replace('\\', '/');
             return Task.FromResult(new BitmapImage(new Uri("ms-appdata:///localcache/" + relativePath)));
         }
     }
