@@ -219,6 +219,85 @@ namespace DaltaNia.Tests
             }
         }
 
+        [Fact]
+        public async Task Click_OnAnAdWithoutARedirectPage_LaunchesNothing_AndStillReportsIt()
+        {
+            await Initialize();
+            var redirect = StandIn.Server.Data.Units["interstitial-1"][0]["redirect"];
+            var webpage = redirect["webpage"].GetValue<string>();
+            redirect["webpage"] = "";
+            var output = Console.Out;
+            var launched = new StringWriter();
+            try
+            {
+                var showing = Show("interstitial-1", AdType.Interstitial);
+                var interstitial = Open<InterstitialAdControl>();
+                await StandIn.WaitUntil(() => interstitial.Vm.AdList.Count == 1);
+                var mark = StandIn.LogMark;
+
+                Console.SetOut(TextWriter.Synchronized(launched));
+                StandIn.Tap(interstitial);
+                await StandIn.WaitUntil(() => StandIn.LogSince(mark).Any(l => l.Contains("type=clicked unit=interstitial-1")));
+                Console.SetOut(output);
+
+                Assert.DoesNotContain("Launcher.LaunchUriAsync", launched.ToString());
+                AdManager.CloseAd("interstitial-1");
+                Assert.True((await showing).ReturnValue);
+            }
+            finally
+            {
+                Console.SetOut(output);
+                redirect["webpage"] = webpage;
+                AdManager.CloseAd("interstitial-1");
+            }
+        }
+
+        [Fact]
+        public async Task PopupAd_ItsFeedbackAndCloseButtons_PressedBeforeItsAdArrives_CloseIt()
+        {
+            await Initialize();
+            var showing = Show("interstitial-1", AdType.Interstitial);
+            var control = Open<InterstitialAdControl>();
+            Assert.Empty(control.Vm.AdList);
+
+            StandIn.Press(control, 3);
+            StandIn.Press(control, 1);
+
+            Assert.True((await showing).ReturnValue);
+            Assert.DoesNotContain(control, OpenPopupChildren());
+        }
+
+        [Theory]
+        [InlineData(AdType.Interstitial, "interstitial-1")]
+        [InlineData(AdType.Embeded, "embed-1")]
+        public async Task ShowAd_ForAUnitAlreadyShown_ClosesIt_AndBothCallsComplete(AdType type, string unit)
+        {
+            await Initialize();
+            var panel = new Grid();
+            Window.Current.Content = panel;
+            var options = AdManager.GetDefaultSettingOptions(type, null, null);
+            (options as EmbedAdSettingOptions)?.Container = panel;
+            var first = Show(unit, type, options);
+
+            var second = Show(unit, type, options);
+
+            Assert.True((await first).ReturnValue);
+            Assert.True((await second).ReturnValue);
+            Assert.False(AdManager.CloseAd(unit));
+        }
+
+        [Theory]
+        [InlineData(AdType.Feed)]
+        [InlineData(AdType.Embeded)]
+        public async Task FeedAndEmbeddedAds_WithoutAContainerToGoInto_CompleteAtOnceAsNotShown(AdType type)
+        {
+            await Initialize();
+
+            var result = await Show("unplaced-" + type, type, AdManager.GetDefaultSettingOptions(type, null, null));
+
+            Assert.False(result.ReturnValue);
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData(0)]

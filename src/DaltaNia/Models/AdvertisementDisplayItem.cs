@@ -159,8 +159,8 @@ namespace DaltaNia.Models
                     {
                         url = $"{url}?cid=ad-{AdUnitId}:{Ad.ResourceId}";
                     }
+                    await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
                 }
-                await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
 
                 await ReportClickAd();
 

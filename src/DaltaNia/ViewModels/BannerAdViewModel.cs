@@ -103,7 +103,7 @@ namespace DaltaNia.ViewModels
 
         public void ManuallyClose()
         {
-            var displayItem = BannerAdList[SelectedIndex];
+            var displayItem = BannerAdList.ElementAtOrDefault(SelectedIndex);
             displayItem?.ReportClose();
 
             Close();
@@ -116,7 +116,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowFeedback()
         {
-            var displayItem = BannerAdList[SelectedIndex];
+            var displayItem = BannerAdList.ElementAtOrDefault(SelectedIndex);
             if (displayItem == null)
             {
                 return;

@@ -122,7 +122,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowLeftFeedback()
         {
-            AdvertisementDisplayItem item = LeftAdList[LeftSelectedIndex];
+            AdvertisementDisplayItem item = LeftAdList.ElementAtOrDefault(LeftSelectedIndex);
 
             if (item == null)
             {
@@ -141,7 +141,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowRightFeedback()
         {
-            AdvertisementDisplayItem item = RightAdList[RightSelectedIndex];
+            AdvertisementDisplayItem item = RightAdList.ElementAtOrDefault(RightSelectedIndex);
 
             if (item == null)
             {
@@ -167,7 +167,7 @@ namespace DaltaNia.ViewModels
                 return false;
             }
 
-            AdvertisementDisplayItem item = LeftAdList[LeftSelectedIndex];
+            AdvertisementDisplayItem item = LeftAdList.ElementAtOrDefault(LeftSelectedIndex);
             item?.ReportClose();
 
             Close();
@@ -184,7 +184,7 @@ namespace DaltaNia.ViewModels
                 return false;
             }
 
-            AdvertisementDisplayItem item = RightAdList[RightSelectedIndex];
+            AdvertisementDisplayItem item = RightAdList.ElementAtOrDefault(RightSelectedIndex);
             item?.ReportClose();
 
             Close();

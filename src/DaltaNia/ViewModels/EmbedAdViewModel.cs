@@ -209,7 +209,7 @@ namespace DaltaNia.ViewModels
 
         public void ManuallyClose()
         {
-            var adItem = AdList[SelectedIndex];
+            var adItem = AdList.ElementAtOrDefault(SelectedIndex);
             if (adItem != null)
             {
                 adItem.ReportClose();
@@ -237,7 +237,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowFeedback()
         {
-            var adItem = AdList[SelectedIndex];
+            var adItem = AdList.ElementAtOrDefault(SelectedIndex);
 
             if (adItem == null)
             {

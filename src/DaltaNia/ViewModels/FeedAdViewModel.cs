@@ -258,14 +258,14 @@ namespace DaltaNia.ViewModels
         
         public void ShowFeedback()
         {
-            var ad = AdList[SelectedIndex];
+            var ad = AdList.ElementAtOrDefault(SelectedIndex);
             if (ad == null) return;
             AdManager.ShowPopupWebView($"https://feedback.adcenter.example?did={Info.DeviceId}&sessionId={ApplicationManager2.AccessToken?.SessionId}&token={ApplicationManager2.AccessToken?.Token}&appId={ApplicationManager2.AppId}&unitId={ad.AdUnitId}&resourceId={ad.Ad?.ResourceId}&materialId={ad.Ad?.MaterialId}");
         }
 
         public void ManuallyClose()
         {
-            var ad = AdList[SelectedIndex];
+            var ad = AdList.ElementAtOrDefault(SelectedIndex);
             if (ad != null)
             {
                 ad.ReportClose();

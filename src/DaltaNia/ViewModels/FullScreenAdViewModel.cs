@@ -475,7 +475,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowFeedback()
         {
-            var model = AdList[SelectedIndex];
+            var model = AdList.ElementAtOrDefault(SelectedIndex);
             if (model == null)
             {
                 return;

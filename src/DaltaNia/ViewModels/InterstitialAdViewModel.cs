@@ -132,7 +132,7 @@ namespace DaltaNia.ViewModels
 
         public void ManuallyClose()
         {
-            var ad = AdList[SelectedIndex];
+            var ad = AdList.ElementAtOrDefault(SelectedIndex);
             ad?.ReportClose();
             Close();
         }
@@ -156,7 +156,7 @@ namespace DaltaNia.ViewModels
 
         public void ShowFeedback()
         {
-            var item = AdList[SelectedIndex];
+            var item = AdList.ElementAtOrDefault(SelectedIndex);
             if (item == null)
                 return;
             AdManager.ShowPopupWebView($"https://feedback.ad.adprovider.example?did={DeviceInfo.Info.DeviceId}&sessionId={ApplicationManager2.AccessToken?.SessionId}&token={ApplicationManager2.AccessToken?.Token}&appId={ApplicationManager2.AppId}&unitId={item.AdUnitId}&resourceId={item.Ad?.ResourceId}&materialId={item.Ad?.MaterialId}");

@@ -267,7 +267,7 @@ namespace DaltaNia.ViewModels
         }
         public void ShowFeedback()
         {
-            var reportItem = AdList[SelectedIndex];
+            var reportItem = AdList.ElementAtOrDefault(SelectedIndex);
             if (reportItem == null) return;
             AdManager.ShowPopupWebView($"https://feedback.adcenter.example?did={Info.DeviceId}&sessionId={ApplicationManager2.AccessToken?.SessionId}&token={ApplicationManager2.AccessToken?.Token}&appId={ApplicationManager2.AppId}&unitId={reportItem.AdUnitId}&resourceId={reportItem.Ad?.ResourceId}&materialId={reportItem.Ad?.MaterialId}");
         }

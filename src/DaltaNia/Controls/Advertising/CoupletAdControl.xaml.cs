@@ -49,6 +49,7 @@ namespace DaltaNia.Controls.Advertising
             if (_popup is not null)
             {
                 Vm?.Close();
+                tcs.TrySetResult(new ProcessResult());
                 return;
             }
 

@@ -36,6 +36,7 @@ namespace DaltaNia.Controls.Advertising
                 if (_container != null)
                 {
                     Vm?.Close();
+                    tcs.TrySetResult(new ProcessResult());
 
                     return;
                 }
@@ -68,6 +69,7 @@ namespace DaltaNia.Controls.Advertising
                     else
                     {
                         _container = null;
+                        tcs.TrySetResult(ProcessResult.DefaultResult);
 
                         return;
                     }

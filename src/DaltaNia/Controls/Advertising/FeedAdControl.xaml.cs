@@ -39,6 +39,7 @@ namespace DaltaNia.Controls.Advertising
             if (_container is not null)
             {
                 Vm?.Close();
+                tcs.TrySetResult(new ProcessResult());
                 return;
             }
 
@@ -68,6 +69,7 @@ namespace DaltaNia.Controls.Advertising
                 else
                 {
                     _container = null;
+                    tcs.TrySetResult(ProcessResult.DefaultResult);
                     return;
                 }
             }

@@ -34,6 +34,7 @@ namespace DaltaNia.Controls.Advertising
             if (_popup != null)
             {
                 Vm?.Close();
+                tcs.TrySetResult(new ProcessResult());
                 return;
             }
 

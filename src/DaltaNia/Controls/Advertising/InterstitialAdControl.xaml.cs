@@ -48,6 +48,7 @@ internal sealed partial class InterstitialAdControl : UserControl
         if (_popup != null)
         {
             Vm.Close();
+            tcs.TrySetResult(new ProcessResult());
             return;
         }
 

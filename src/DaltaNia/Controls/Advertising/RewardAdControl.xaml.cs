@@ -40,6 +40,7 @@ internal sealed partial class RewardAdControl
         if (_popup != null)
         {
             Vm?.Close();
+            tcs.TrySetResult(new ProcessResult());
             return;
         }
         _popup = new Popup()
