@@ -67,7 +67,7 @@ namespace Windows.Web.Http
         public IHttpContent Content { get; set; }
     }
 
-    public sealed class HttpResponseMessage
+    public sealed class HttpResponseMessage : IDisposable
     {
         public HttpResponseMessage(HttpStatusCode statusCode) => StatusCode = statusCode;
 
@@ -84,6 +84,8 @@ namespace Windows.Web.Http
                     $"Response status code does not indicate success: {(int)StatusCode} ({StatusCode}).", null, (NetStatusCode)StatusCode);
             return this;
         }
+
+        public void Dispose() => Content?.Dispose();
     }
 
     public interface IHttpContent : IDisposable

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Web;
 using DaltaNia.Bridge;
 using DaltaNia.Controls.Advertising;
@@ -53,6 +54,8 @@ namespace DaltaNia.Tests
                 AssertConsentExpires(DateTimeOffset.UtcNow.AddYears(100));
                 Assert.Equal(new[] { true, false }, inputs);
                 Assert.DoesNotContain(OpenPopups(), p => Tree(p).Contains(page));
+                var sizeChanged = (Delegate)typeof(Window).GetField(nameof(Window.SizeChanged), BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window.Current);
+                Assert.DoesNotContain(sizeChanged?.GetInvocationList() ?? [], d => d.Target is CmpPopupWindow);
 
                 // While the stored consent holds, OpenCmp completes at once, without a window.
                 var again = ApplicationManager2.OpenCmp(StandIn.AppId, StandIn.SecretKey).AsTask();
@@ -182,6 +185,7 @@ namespace DaltaNia.Tests
                 var script = File.ReadAllText(Path.Combine(StandIn.Server.Data.SiteFolder("h5sdk"), "ads", "h5adsdk.js"));
                 Assert.Equal(new[] { script }, view.ExecutedScripts);
                 Assert.Contains(StandIn.LogSince(mark), l => l.StartsWith("GET ads.adprovider.example /ads/h5adsdk.js -> 200"));
+                Assert.True(view.CoreWebView2.RequestNewWindow(Game + "#popup").Handled);
 
                 // The script runs on each new document, so the game's page keeps the H5 SDK when it loads again.
                 view.CoreWebView2.Navigate(Game);
@@ -250,11 +254,13 @@ namespace DaltaNia.Tests
             var view = Find<WebView2>(control);
             await StandIn.WaitUntil(() => HasBridge(view) && view.DocumentText != null);
             Assert.Equal(new Uri(url), view.Source);
+            Assert.True(view.CoreWebView2.RequestNewWindow(url + "#new").Handled);
 
             PageCalls(view, "feedback", "{\"commandType\":\"closeWindow\"}");
 
             Assert.False(popup.IsOpen);
             Assert.DoesNotContain(popup, OpenPopups());
+            Assert.False(view.CoreWebView2.RequestNewWindow(url).Handled);
         }
 
         [Theory]

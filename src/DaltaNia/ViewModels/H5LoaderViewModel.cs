@@ -57,6 +57,7 @@ namespace DaltaNia.ViewModels
             webview.NavigationCompleted += Webview_NavigationCompleted;
 
             await webview.EnsureCoreWebView2Async();
+            webview.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
 
             string jsCode = await PrepareScriptAsync();
             if (!string.IsNullOrEmpty(jsCode))
@@ -78,6 +79,7 @@ namespace DaltaNia.ViewModels
             if (sender is WebView2 webview)
             {
                 webview.NavigationCompleted -= Webview_NavigationCompleted;
+                webview.CoreWebView2?.NewWindowRequested -= OnNewWindowRequested;
             }
 
             if (_bridge != null)
@@ -92,7 +94,7 @@ namespace DaltaNia.ViewModels
             try
             {
                 using var httpClient = new HttpClient();
-                var response = await httpClient.GetAsync(new Uri(uriStr));
+                using var response = await httpClient.GetAsync(new Uri(uriStr));
                 response?.EnsureSuccessStatusCode();
                 return await response.Content.ReadAsStringAsync();
             }

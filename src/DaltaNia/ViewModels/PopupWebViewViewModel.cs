@@ -59,6 +59,7 @@ namespace DaltaNia.ViewModels
             {
                 _bridge.MessageExchange -= OnBridgeMessageExchange;
             }
+            (sender as WebView2)?.CoreWebView2?.NewWindowRequested -= OnNewWindowRequested;
         }
 
         private void OnNewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args)

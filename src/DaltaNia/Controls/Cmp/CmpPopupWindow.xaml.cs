@@ -62,6 +62,7 @@ namespace DaltaNia.Controls.Cmp
             else
             {
                 Popup.IsOpen = false;
+                Window.Current.SizeChanged -= Current_SizeChanged;
             }
 
             ApplicationManager2.FireUnitySetInputEvent(_isOpen);

@@ -86,7 +86,7 @@ namespace DaltaNia.Utilities.Cache
         {
             using (var httpClient = new HttpClient())
             {
-                var response = await httpClient.GetAsync(uri);
+                using var response = await httpClient.GetAsync(uri);
                 response.EnsureSuccessStatusCode();
                 var buffer = await response.Content.ReadAsBufferAsync();
                 File.WriteAllBytes(filePath, buffer.ToArray());

@@ -63,7 +63,7 @@ namespace DaltaNia.Services.Core.Transport
 
                     httpRequestMessage.Content = multipart;
 
-                    var httpResponse = await httpClient.SendRequestAsync(httpRequestMessage);
+                    using var httpResponse = await httpClient.SendRequestAsync(httpRequestMessage);
 
                     if (httpResponse != null)
                     {

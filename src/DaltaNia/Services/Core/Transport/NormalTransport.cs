@@ -47,7 +47,7 @@ namespace DaltaNia.Services.Core.Transport
 
                 try
                 {
-                    var response = await httpClient.SendRequestAsync(request);
+                    using var response = await httpClient.SendRequestAsync(request);
 
                     if (response != null)
                     {

@@ -32,6 +32,7 @@ namespace DaltaNia.Services.Core.Transport
                 TResult response = null;
 				for (int retry = 0; retry < MaxRetries; retry++)
                 {
+					response?.Dispose();
 					response = await _innerFilter.SendRequestAsync(request).AsTask(token, progress);
 					token.ThrowIfCancellationRequested();
 
